@@ -1,0 +1,9 @@
+namespace GarriTor.Reader
+{
+    public class FLVVideoTag
+    {
+        public FLVVideoFormats Format;
+        public FLVFrameTypes FrameType;
+        public AVCVideoPacket AVC;
+    }
+}

@@ -1,0 +1,54 @@
+namespace GarriTor.SDP
+{
+    using System;
+    using System.Text;
+
+    /// <summary>
+    /// One "e=" line. The address is stored as text with no format check.
+    /// </summary>
+    public class SDPEmail : BaseField, IDisposable
+    {
+        private string emailAddress_;
+
+        public override bool Parse(string stringToParse)
+        {
+            string strToParse = null;
+            strToParse = ParserHelper.stripStringFromTerminationCharacters(stringToParse);
+
+            // The whole stripped line becomes the address, spaces included. Parse always returns
+            // true.
+            this.emailAddress_ = strToParse;
+
+            return true;
+        }
+
+        public override string ToString()
+        {
+            StringBuilder stringBuilder = null;
+            stringBuilder = new StringBuilder("");
+
+            string emailAddressTmp = this.emailAddress_;
+
+            stringBuilder.AppendFormat("e={0}{1}", emailAddressTmp,
+                ParserHelper.CarriageReturnLineFeed);
+            return stringBuilder.ToString();
+        }
+
+
+        public string EmailAddress
+        {
+            get { string emailAddressTmp = this.emailAddress_; return emailAddressTmp; }
+            set { this.emailAddress_ = value; }
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+        }
+
+        public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}

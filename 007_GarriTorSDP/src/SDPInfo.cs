@@ -1,0 +1,52 @@
+namespace GarriTor.SDP
+{
+    using System;
+    using System.Text;
+
+    /// <summary>
+    /// One "i=" line. Title holds its free text.
+    /// </summary>
+    public class SDPInfo : BaseField, IDisposable
+    {
+        private string title_;
+
+        public override bool Parse(string stringToParse)
+        {
+            string strToParse = null;
+            strToParse = ParserHelper.stripStringFromTerminationCharacters(stringToParse);
+
+            // The whole stripped line is kept as is, spaces included. Parse always returns true.
+            this.title_ = strToParse;
+
+            return true;
+        }
+
+        public override string ToString()
+        {
+            StringBuilder stringBuilder = null;
+            stringBuilder = new StringBuilder("");
+
+            string titleTmp = this.title_;
+
+            stringBuilder.AppendFormat("i={0}{1}", titleTmp, ParserHelper.CarriageReturnLineFeed);
+            return stringBuilder.ToString();
+        }
+
+
+        public string Title
+        {
+            get { string titleTmp = this.title_; return titleTmp; }
+            set { this.title_ = value; }
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+        }
+
+        public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}
