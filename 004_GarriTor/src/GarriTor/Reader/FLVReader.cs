@@ -277,7 +277,7 @@ namespace GarriTor.Reader
                 track.Audio.BitsPerSample = 16; //Most of the time
                 //FLV does not contain a way to retrieve the correct channel count and frequency.
                 //So using the Tag, we guess...
-                track.Audio.Channels = AudioDataTag.audioTag.Channels == ChannelMode.Mono ? 1 : 2;
+                track.Audio.Channels = AudioDataTag.audioTag.Channels == ChannelMode.sndMono ? 1 : 2;
 
                 switch (AudioDataTag.audioTag.Khz)
                 {
@@ -422,6 +422,8 @@ namespace GarriTor.Reader
                 lock(_Stream)
                 {
                     pos = 0;
+                    for (int i = 0; i < Tracks.Length; i++)
+                        Tracks[i] = new TagQueue(Tracks[i].Track);
                     _Stream.Position = StreamStart;
                     FLVTag ft = null;
                     while (true)
@@ -502,7 +504,7 @@ namespace GarriTor.Reader
                 pos = ft.TimestampCompleteSeconds;
 
                 if (initialized == false)
-                    SendFrameToDecoder(ft);
+                    FrameBuffer.Add(ft);
 
                 if (ft.TagType == type)
                     return ft;
