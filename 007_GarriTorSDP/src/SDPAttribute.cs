@@ -3,6 +3,7 @@ namespace GarriTor.SDP
     using System;
     using System.Collections.Generic;
     using System.Text;
+    using GarriTor.RTSP;
 
     /// <summary>
     /// One "a=" line: either a property or a key:value pair followed by optional ";"-separated
@@ -13,6 +14,12 @@ namespace GarriTor.SDP
         private bool isProperty;
         private AttributeKeyValue kv_;
         private readonly List<AttributeKeyValue> keyvalueList;
+
+        public SDPAttribute()
+        {
+            kv_ = new AttributeKeyValue();
+            keyvalueList = new List<AttributeKeyValue>();
+        }
 
         public override bool Parse(string stringToParse)
         {

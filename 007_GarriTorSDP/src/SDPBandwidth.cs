@@ -2,6 +2,7 @@ namespace GarriTor.SDP
 {
     using System;
     using System.Text;
+    using GarriTor.RTSP;
 
     /// <summary>
     /// One "b=" line: a modifier and a value, both kept as plain text with no numeric check.

@@ -2,6 +2,7 @@ namespace GarriTor.SDP
 {
     using System;
     using System.Text;
+    using GarriTor.RTSP;
 
     /// <summary>
     /// One "c=" line made of network type, address type and address, all kept as plain text.

@@ -2,6 +2,7 @@ namespace GarriTor.SDP
 {
     using System;
     using System.Text;
+    using GarriTor.RTSP;
 
     /// <summary>
     /// One "e=" line. The address is stored as text with no format check.

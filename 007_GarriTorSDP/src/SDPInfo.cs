@@ -2,6 +2,7 @@ namespace GarriTor.SDP
 {
     using System;
     using System.Text;
+    using GarriTor.RTSP;
 
     /// <summary>
     /// One "i=" line. Title holds its free text.
