@@ -9,6 +9,12 @@ namespace GarriTor.RTSP
 		#region Private members
 		URL url_;
 		#endregion
+
+		public Location()
+		{
+			HeaderType = HeaderTypes.LOCATION;
+		}
+
 		#region Public methods
 
 		/// <summary>
@@ -161,9 +167,7 @@ namespace GarriTor.RTSP
 			if (hasContent && sdp_ != null)
 			{
                 sdpStr = sdp_;
-				str.AppendFormat("{0}{1}",
-						ParserHelper.CarriageReturnLineFeed,
-						sdpStr.ToString());
+				str.AppendFormat("{0}",sdpStr.ToString());
 			}
             retString = str.ToString();
             return retString;
@@ -234,6 +238,24 @@ namespace GarriTor.RTSP
 		public RTSPDescribe():base()
 		{
 			MethodType = MethodTypes.DESCRIBE;
+		}
+	}
+	#endregion
+	#region RTSPAnnounce
+	public class RTSPAnnounce: RTSPRequest
+	{
+		public RTSPAnnounce(URL url):base()
+		{
+			MethodType = MethodTypes.ANNOUNCE;
+			RequestLine = new RequestHeader();
+			RequestLine.RequestURL = url;
+			RequestLine.Version = "RTSP/1.0";
+			RequestLine.MethodName = "ANNOUNCE";
+		}
+
+		public RTSPAnnounce():base()
+		{
+			MethodType = MethodTypes.ANNOUNCE;
 		}
 	}
 	#endregion
@@ -416,9 +438,7 @@ namespace GarriTor.RTSP
 			if(hasContent && sdp_ != null)
 			{
                 sdpString = sdp_;
-				str.AppendFormat("{0}{1}",
-						ParserHelper.CarriageReturnLineFeed,
-					sdpString.ToString());
+				str.AppendFormat("{0}",sdpString.ToString());
 			}
             retString = str.ToString();
             return retString;

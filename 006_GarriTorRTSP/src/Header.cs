@@ -35,6 +35,13 @@ namespace GarriTor.RTSP
 	{
 		private String content;
 
+		public Accept()
+		{
+			HeaderType = HeaderTypes.ACCEPT;
+			// A DESCRIBE asks for a session description.
+			content = "application/sdp";
+		}
+
 		public override String ToString()
 		{
 			String tempToString="";
@@ -76,6 +83,11 @@ namespace GarriTor.RTSP
 	{
 		private String content;
 
+		public Allow()
+		{
+			HeaderType = HeaderTypes.ALLOW;
+		}
+
 		public override String ToString()
 		{
 			String tempToString = String.Format("Allow: {0}{1}",this.content, ParserHelper.CarriageReturnLineFeed);
@@ -109,6 +121,11 @@ namespace GarriTor.RTSP
 		private AuthenticationTypes AuthType_;
 		private String realm_;
 		private String nonce_;
+
+		public WwwAuth()
+		{
+			HeaderType = HeaderTypes.WWWAUTH;
+		}
 
 		public override String ToString() {
 			System.Text.StringBuilder sb = null;

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using Microsoft.VisualC;
 using System.Net.Sockets;
 using System.Net;
 using System.Text;
@@ -16,6 +15,11 @@ namespace GarriTor.RTSP
         private string methodType_;
         private URL requestURL_;
         private string version_;
+
+        public RequestHeader()
+        {
+            HeaderType = HeaderTypes.REQUESTLINE;
+        }
 
         public override string ToString()
         {
@@ -86,6 +90,26 @@ namespace GarriTor.RTSP
         private string username_;
         private string password_;
         private string method_;
+
+        public Authorization()
+        {
+            HeaderType = HeaderTypes.AUTHORIZATION;
+        }
+
+        /// <summary>
+        /// Answers a challenge: the scheme, realm and nonce come from it, the uri and method from
+        /// the request line of the request that is to carry this header.
+        /// </summary>
+        public Authorization(WwwAuth challenge, RequestHeader requestLine, string username, string password) : this()
+        {
+            this.AuthType_ = challenge.AuthenticationType;
+            this.realm_ = challenge.Realm;
+            this.nonce_ = challenge.Nonce;
+            this.uri_ = requestLine.RequestURL.ToString();
+            this.method_ = requestLine.MethodName;
+            this.username_ = username;
+            this.password_ = password;
+        }
 
         /// <summary>
         /// Serialises the header line. Basic emits the encoded credential directly; any other type,
@@ -205,8 +229,8 @@ namespace GarriTor.RTSP
                 return false;
             this.uri_ = ParserHelper.TrimBy(this.uri_, "\"");
 
-            // Username is searched starting from where the uri match ended, not from the start of
-            // the line, so it is found only if it appears after uri.
+            // Clients send username first, so it is searched from the start of the line.
+            startIndx = 0;
             this.username_ = ParserHelper.FindKeyValue(buffer, ref startIndx, "username", ",");
             if (this.username_ == null)
                 return false;
@@ -323,6 +347,11 @@ namespace GarriTor.RTSP
     {
         private int seqNum_;
 
+        public CSeq()
+        {
+            HeaderType = HeaderTypes.CSEQ;
+        }
+
         public override string ToString()
         {
             return string.Format("CSeq: {0}{1}", this.seqNum_, ParserHelper.CarriageReturnLineFeed);
@@ -367,6 +396,14 @@ namespace GarriTor.RTSP
         private string npt_;
         private string clock_;
         private string time_;
+
+        public Range()
+        {
+            HeaderType = HeaderTypes.RANGE;
+            npt_ = "";
+            clock_ = "";
+            time_ = "";
+        }
         #region public
         /// <summary>
         /// Each part is written only when it differs from the empty string. The clock and time
@@ -452,6 +489,11 @@ namespace GarriTor.RTSP
     {
         private string sessionID_;
         private int timeoutSeconds_;
+
+        public Session()
+        {
+            HeaderType = HeaderTypes.SESSION;
+        }
 
         public override string ToString()
         {
@@ -554,6 +596,22 @@ namespace GarriTor.RTSP
         private string destination_;
         private string interleaved_;
         private string ttl_;
+
+        public Transport()
+        {
+            HeaderType = HeaderTypes.TRANSPORT;
+            transportProtocol_ = "RTP/AVP";
+            scheme_ = "unicast";
+            mode_ = "";
+            client_port_ = "";
+            server_port_ = "";
+            source_ = "";
+            ssrc_ = "";
+            port_ = "";
+            destination_ = "";
+            interleaved_ = "";
+            ttl_ = "";
+        }
 
         #region Propertys
 
@@ -781,6 +839,11 @@ namespace GarriTor.RTSP
     {
         private string name_;
 
+        public UserAgent()
+        {
+            HeaderType = HeaderTypes.USER_AGENT;
+        }
+
         public override string ToString()
         {
             string result = null;
@@ -824,6 +887,11 @@ namespace GarriTor.RTSP
     public class PublicHeader : BaseHeader
     {
         private string content;
+
+        public PublicHeader()
+        {
+            HeaderType = HeaderTypes.PUBLIC;
+        }
 
         public override string ToString()
         {

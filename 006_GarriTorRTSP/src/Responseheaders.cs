@@ -12,6 +12,11 @@ namespace GarriTor.RTSP
 		string version_;
 		int responseCode_;
 		string responseString_;
+
+		public ResponseHeader()
+		{
+			HeaderType = HeaderTypes.RESPONSELINE;
+		}
 		public override string ToString()
 		{
 			string retString = null;			
@@ -277,6 +282,11 @@ namespace GarriTor.RTSP
 	public class Server : BaseHeader
 	{
 		string content;
+
+		public Server()
+		{
+			HeaderType = HeaderTypes.SERVER;
+		}
 		public override string ToString()
 		{
 			string retString = null;			
@@ -322,6 +332,11 @@ namespace GarriTor.RTSP
 	public class ContentBase : BaseHeader
 	{
 		URL url_;
+
+		public ContentBase()
+		{
+			HeaderType = HeaderTypes.CONTENT_BASE;
+		}
 		public override string ToString()
 		{
 			string retString = null;	
@@ -381,6 +396,11 @@ namespace GarriTor.RTSP
 	public class ContentType : BaseHeader
 	{
 		string content;
+
+		public ContentType()
+		{
+			HeaderType = HeaderTypes.CONTENT_TYPE;
+		}
 		public override string ToString()
 		{
 			string retString = null;			
@@ -431,6 +451,11 @@ namespace GarriTor.RTSP
 	public class ContentLength : BaseHeader
 	{
 		int length_;
+
+		public ContentLength()
+		{
+			HeaderType = HeaderTypes.CONTENT_LENGTH;
+		}
 		public override string ToString()
 		{
 			string retString = null;	
@@ -493,6 +518,27 @@ namespace GarriTor.RTSP
 	public class Date : BaseHeader
 	{
 		System.DateTime httpTime_;
+
+		public Date()
+		{
+			HeaderType = HeaderTypes.DATE;
+		}
+
+		public override bool Parse(string line)
+		{
+			return ParseHttpTime(line, out httpTime_);
+		}
+
+		/// <summary>
+		/// Reads the HTTP date that ToString writes, such as "Mon, 14 Dec 2026 09:17:15 GMT", as
+		/// UTC; false when the text is no such date.
+		/// </summary>
+		internal static bool ParseHttpTime(string line, out System.DateTime httpTime)
+		{
+			return System.DateTime.TryParseExact(ParserHelper.stripStringFromTerminationCharacters(line), "R",
+				System.Globalization.CultureInfo.InvariantCulture,
+				System.Globalization.DateTimeStyles.AdjustToUniversal, out httpTime);
+		}
 		public override string ToString()
 		{
 			string retString = null;
@@ -519,6 +565,16 @@ namespace GarriTor.RTSP
 	public class Expires : BaseHeader
 	{
 		System.DateTime httpTime_;
+
+		public Expires()
+		{
+			HeaderType = HeaderTypes.EXPIRES;
+		}
+
+		public override bool Parse(string line)
+		{
+			return Date.ParseHttpTime(line, out httpTime_);
+		}
 		public override string ToString()
 		{
 			string retString = null;	
@@ -548,6 +604,16 @@ namespace GarriTor.RTSP
 	public class LastModified : BaseHeader
 	{
 		System.DateTime httpTime_;
+
+		public LastModified()
+		{
+			HeaderType = HeaderTypes.LAST_MODIFIED;
+		}
+
+		public override bool Parse(string line)
+		{
+			return Date.ParseHttpTime(line, out httpTime_);
+		}
 		public override string ToString()
 		{
 			string retString = null;	
@@ -580,6 +646,11 @@ namespace GarriTor.RTSP
 	public class CacheControl : BaseHeader
 	{
 		string content;
+
+		public CacheControl()
+		{
+			HeaderType = HeaderTypes.CACHE_CONTROL;
+		}
 		public override string ToString()
 		{
 			string retString = null;	
@@ -627,6 +698,11 @@ namespace GarriTor.RTSP
 	public class Speed : BaseHeader
 	{
 		string factor_;
+
+		public Speed()
+		{
+			HeaderType = HeaderTypes.SPEED;
+		}
 		public override string ToString()
 		{
 			string retString = null;	

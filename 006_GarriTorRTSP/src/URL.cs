@@ -48,6 +48,34 @@ namespace GarriTor.RTSP
 			return retval;
 		}
 
+		/// <summary>
+		/// Reads "scheme://address[:port][/path]". A missing port is stored as -1, and the path
+		/// keeps its leading '/'. False when there is no "://" or the port is not a number.
+		/// </summary>
+		public bool Parse(string url)
+		{
+			if(url == null) return false;
+			int schemeEnd = url.IndexOf("://");
+			if(schemeEnd <= 0) return false;
+
+			string rest = url.Substring(schemeEnd + 3);
+			int pathStart = rest.IndexOf('/');
+			string host = pathStart == -1 ? rest : rest.Substring(0, pathStart);
+			int port = -1;
+			int portStart = host.LastIndexOf(':');
+			if(portStart != -1)
+			{
+				if(!int.TryParse(host.Substring(portStart + 1), out port)) return false;
+				host = host.Substring(0, portStart);
+			}
+
+			uriScheme_ = url.Substring(0, schemeEnd);
+			address_ = host;
+			port_ = port;
+			path_ = pathStart == -1 ? "" : rest.Substring(pathStart);
+			return true;
+		}
+
 		public URL Clone()
 		{
 			URL tempClone = null;
