@@ -1,13 +1,18 @@
-// Prints the tracks of an .flv file (a path or an http:// URL) and its first frames.
+// Prints the tracks and first frames of an .flv file (a path or an http:// URL), or runs an RTSP
+// session (OPTIONS, DESCRIBE, SETUP of each track, PLAY, TEARDOWN) against an rtsp:// URL.
 using System;
+using System.Threading;
 using GarriTor;
 using GarriTor.Reader;
+using RTSPManager = GarriTor.RTSP.RTSPManager;
 
 if (args.Length < 1)
 {
-    Console.WriteLine("usage: dotnet run --project example -- <file.flv | http://...>");
+    Console.WriteLine("usage: dotnet run --project example -- <file.flv | http://... | rtsp://... [user password]>");
     return 1;
 }
+if (args[0].StartsWith("rtsp://"))
+    return RunRtsp(args[0], args.Length > 2 ? args[1] : null, args.Length > 2 ? args[2] : null);
 
 FLVReader flv = new FLVReader();
 flv.FileName = args[0];
@@ -36,3 +41,41 @@ foreach (TrackInfo t in tracks)
     }
 }
 return 0;
+
+static int RunRtsp(string url, string user, string password)
+{
+    using RTSPManager rtsp = new RTSPManager();
+    SemaphoreSlim replied = new SemaphoreSlim(0);
+    rtsp.OnResponseReceived = reply =>
+    {
+        Console.Write(reply.ResponseLine.ToString());
+        // A 401 is answered by the manager itself when it has credentials; its retry's reply follows.
+        if (reply.ResponseLine.ResponseCode != 401 || user == null)
+            replied.Release();
+    };
+    if (user != null)
+    {
+        rtsp.SetCredentials(user, password);
+        rtsp.AutomaticAuthentication = true;
+    }
+    if (!rtsp.Init("0.0.0.0", 0, url))
+        return 1;
+    rtsp.Start();
+    bool Await() => replied.Wait(5000);
+    rtsp.SendOptions();
+    rtsp.SendDescribe();
+    Await(); Await();
+    for (uint i = 0; i < rtsp.GetTrackCount(); i++)
+    {
+        GarriTor.RTSP.TrackInfo t = rtsp.GetTrackInfo(i);
+        Console.WriteLine($"track {i}: {t.mediaAttribute.MediaType}, control {t.trackID}");
+        rtsp.Send(rtsp.CreateSetup(t, 5000 + 2 * i));
+        Await();
+    }
+    rtsp.Send(rtsp.CreatePlay(0, 0));
+    Await();
+    rtsp.Send(rtsp.CreateTeardown());
+    Await();
+    rtsp.Stop();
+    return 0;
+}

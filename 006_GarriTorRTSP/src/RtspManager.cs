@@ -60,6 +60,21 @@ namespace GarriTor.RTSP
       private int maxAuthenticationAttempts;
       private WwwAuth authenticationHeader;
 
+      public RTSPManager()
+      {
+         asciiEncoder = new ASCIIEncoding();
+         messageList = new List<RTSPMessage>();
+         requestList = new List<RTSPRequest>();
+         trackList = new List<TrackInfo>();
+         // Counts the queued messages from 0; Stop releases it once more than there are messages,
+         // so it has no low ceiling.
+         receiveSemaphore = new Semaphore(0, int.MaxValue);
+         receiveMutex = new Mutex();
+         delManager = new DelegateManager();
+         // A 401 challenge is kept and answered only while the attempts are below this.
+         maxAuthenticationAttempts = 3;
+      }
+
       /// <summary>
       /// Stop runs first so the worker loops see isRunning false before the semaphore and sockets
       /// they use are disposed.
@@ -465,8 +480,8 @@ namespace GarriTor.RTSP
          RTSPMessage msg = null;
          string s = null;
 
-         // A single read is parsed as one whole message; a message longer than 5000 bytes, or
-         // split across reads, is parsed from partial text.
+         // A single read may hold several whole messages, which are parsed one by one; a message
+         // longer than 5000 bytes, or split across reads, is parsed from partial text.
          bytes = new byte[5000];
 
          while (isRunning)
@@ -491,22 +506,48 @@ namespace GarriTor.RTSP
 
             s = asciiEncoder.GetString(bytes, 0, receivedBytes);
 
-            if (s.Length == 0)
-               continue;
-
-            msg = new RTSPMessage();
-
-            msg.Parse(s);
-
-            lock (receiveMutex)
+            while (s.Length != 0)
             {
-               messageList.Add(msg);
+               int length = FirstMessageLength(s);
 
-               // One Release per queued message keeps the semaphore count equal to the list length
-               // for the dispatcher.
-               receiveSemaphore.Release();
+               msg = new RTSPMessage();
+
+               msg.Parse(s.Substring(0, length));
+               s = s.Substring(length);
+
+               lock (receiveMutex)
+               {
+                  messageList.Add(msg);
+
+                  // One Release per queued message keeps the semaphore count equal to the list
+                  // length for the dispatcher.
+                  receiveSemaphore.Release();
+               }
             }
          }
+      }
+
+      /// <summary>
+      /// The length of the first message in text: its headers, the blank line and the body that
+      /// its Content-Length gives; the whole text when it has no blank line.
+      /// </summary>
+      private static int FirstMessageLength(string text)
+      {
+         int headerEnd = text.IndexOf("\r\n\r\n");
+         if (headerEnd == -1)
+            return text.Length;
+
+         int length = headerEnd + 4;
+         foreach (string line in text.Substring(0, headerEnd).Split("\r\n"))
+         {
+            if (line.ToUpper().StartsWith("CONTENT-LENGTH:"))
+            {
+               ContentLength contentLength = new ContentLength();
+               contentLength.Parse(line.Substring("CONTENT-LENGTH:".Length).Trim());
+               length += contentLength.Length;
+            }
+         }
+         return Math.Min(length, text.Length);
       }
 
       private void ProcessMessage(RTSPMessage msg)
