@@ -1,5 +1,6 @@
-// Prints the tracks and first frames of an .flv file (a path or an http:// URL), or runs an RTSP
-// session (OPTIONS, DESCRIBE, SETUP of each track, PLAY, TEARDOWN) against an rtsp:// URL.
+// Prints the tracks and first frames of an .flv file (a path or an http:// URL) or an .mp4 file,
+// or runs an RTSP session (OPTIONS, DESCRIBE, SETUP of each track, PLAY, TEARDOWN) against an
+// rtsp:// URL.
 using System;
 using System.Threading;
 using GarriTor;
@@ -8,23 +9,36 @@ using RTSPManager = GarriTor.RTSP.RTSPManager;
 
 if (args.Length < 1)
 {
-    Console.WriteLine("usage: dotnet run --project example -- <file.flv | http://... | rtsp://... [user password]>");
+    Console.WriteLine("usage: dotnet run --project example -- <file.flv | file.mp4 | http://... | rtsp://... [user password]>");
     return 1;
 }
 if (args[0].StartsWith("rtsp://"))
     return RunRtsp(args[0], args.Length > 2 ? args[1] : null, args.Length > 2 ? args[2] : null);
 
-FLVReader flv = new FLVReader();
-flv.FileName = args[0];
-if (!flv.Init())
+GarriTor.Reader.Reader reader;
+TrackInfo[] tracks;
+if (args[0].EndsWith(".mp4", StringComparison.OrdinalIgnoreCase))
 {
-    Console.WriteLine("not an FLV: " + args[0]);
-    return 1;
+    MP4Reader mp4 = new MP4Reader(args[0]);
+    reader = mp4;
+    tracks = new TrackInfo[reader.TrackCount];
+    for (uint i = 0; i < tracks.Length; i++)
+        tracks[i] = mp4[i];
 }
-Reader reader = flv;
-TrackInfo[] tracks = new TrackInfo[reader.TrackCount];
-for (uint i = 0; i < tracks.Length; i++)
-    tracks[i] = flv.GetTrack(i);
+else
+{
+    FLVReader flv = new FLVReader();
+    flv.FileName = args[0];
+    if (!flv.Init())
+    {
+        Console.WriteLine("not an FLV: " + args[0]);
+        return 1;
+    }
+    reader = flv;
+    tracks = new TrackInfo[reader.TrackCount];
+    for (uint i = 0; i < tracks.Length; i++)
+        tracks[i] = flv.GetTrack(i);
+}
 
 foreach (TrackInfo t in tracks)
 {

@@ -20,6 +20,66 @@ namespace GarriTor.Reader
         /// <summary>This class handles event styled native callbacks(internal use).</summary>
         private readonly GarriTor.DelegateManager delManager;
 
+        /// <summary>
+        /// Opens a MP4 file and reads the description of its tracks.
+        /// </summary>
+        ///
+        /// <param name="fileName">Full path of a file.</param>
+        public unsafe MP4Reader(string fileName)
+        {
+            this.filename_ = fileName;
+            this.reader = global::Reader.MP4Reader.Open(fileName);
+            global::Reader.MP4File file = global::Reader.MP4Reader.Get(this.reader);
+            this.tracks = new GarriTor.TrackInfo[file.Tracks.Count];
+            for (int i = 0; i < this.tracks.Length; i++)
+            {
+                global::Reader.MP4Track native = file.Tracks[i];
+                GarriTor.TrackInfo track = new GarriTor.TrackInfo();
+                double duration = native.TimeScale == 0 ? 0 : (double)native.Duration / native.TimeScale;
+                track.TrackNumber = (uint)i;
+                track.TrackType = GarriTor.TrackTypes.Unknown;
+                if (native.Handler == "vide")
+                {
+                    track.TrackCategory = GarriTor.TrackCategories.Video;
+                    if (native.Format == "avc1")
+                        track.TrackType = GarriTor.TrackTypes.H264;
+                    track.Video = new GarriTor.VideoTrack();
+                    track.Video.DecoderData = native.DecoderConfig;
+                    track.Video.Width = native.Width;
+                    track.Video.Height = native.Height;
+                    track.Video.Duration = duration;
+                    track.Video.Framerate = duration > 0 ? native.Sizes.Length / duration : 0;
+                }
+                else
+                {
+                    track.TrackCategory = GarriTor.TrackCategories.Audio;
+                    // MP3 comes as an ".mp3" entry, or as "mp4a" with MPEG-1 or MPEG-2 audio's
+                    // object type.
+                    if (native.Format == ".mp3" || native.ObjectType == 0x69 || native.ObjectType == 0x6B)
+                        track.TrackType = GarriTor.TrackTypes.MP3;
+                    else if (native.Format == "mp4a")
+                        track.TrackType = GarriTor.TrackTypes.AAC;
+                    track.Audio = new GarriTor.AudioTrack();
+                    track.Audio.DecoderData = native.DecoderConfig;
+                    track.Audio.SampleFrequency = native.SampleRate;
+                    track.Audio.Channels = native.Channels;
+                    track.Audio.BitsPerSample = native.SampleSize;
+                    track.Audio.Duration = duration;
+                }
+                this.tracks[i] = track;
+            }
+            this.delManager = new GarriTor.DelegateManager();
+        }
+
+        /// <summary>
+        /// Closes the native reader when the object is collected without Dispose having been
+        /// called.
+        /// </summary>
+        ~MP4Reader()
+        {
+            Dispose(false);
+        }
+
         private void DisposeManaged()
         {
             this.Close();
@@ -53,12 +113,13 @@ namespace GarriTor.Reader
             else
             {
                 package = new GarriTor.MediaPackage();
-                // Length is read from offset 0x8 and the data address from offset 0x4. The bytes
+                // Length is read from offset 0x8 and the data address, pointer-sized, from offset
+                // 0x10. The bytes
                 // are copied into a managed array so the returned package does not depend on
                 // native memory once the packet is freed below. A zero length gives an empty
                 // buffer.
                 buffer = new byte[*((int*)(((byte*)rawPacket) + 0x8))];
-                System.IntPtr dataPointer = new System.IntPtr(*((int*)(((byte*)rawPacket) + 0x4)));
+                System.IntPtr dataPointer = *((System.IntPtr*)(((byte*)rawPacket) + 0x10));
                 Marshal.Copy(dataPointer, buffer, 0, buffer.Length);
                 package.startTime = *((double*)(((byte*)rawPacket) + 0x30));
                 package.endTime = *((double*)(((byte*)rawPacket) + 0x38));

@@ -20,7 +20,7 @@ public class FLVReaderTests
         return r;
     }
 
-    static List<MediaPackage> ReadAll(Reader r, uint track)
+    internal static List<MediaPackage> ReadAll(GarriTor.Reader.Reader r, uint track)
     {
         List<MediaPackage> frames = new List<MediaPackage>();
         for (MediaPackage p = r.GetNextFrame(track); p != null; p = r.GetNextFrame(track))
