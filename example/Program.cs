@@ -1,15 +1,19 @@
 // Prints the tracks and first frames of an .flv file (a path or an http:// URL) or an .mp4 file,
+// or writes its frames into an .avi file,
 // or runs an RTSP session (OPTIONS, DESCRIBE, SETUP of each track, PLAY, TEARDOWN) against an
 // rtsp:// URL.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using GarriTor;
 using GarriTor.Reader;
+using GarriTor.Writer;
 using RTSPManager = GarriTor.RTSP.RTSPManager;
 
 if (args.Length < 1)
 {
-    Console.WriteLine("usage: dotnet run --project example -- <file.flv | file.mp4 | http://... | rtsp://... [user password]>");
+    Console.WriteLine("usage: dotnet run --project example -- <file.flv | file.mp4 | http://... [out.avi] | rtsp://... [user password]>");
     return 1;
 }
 if (args[0].StartsWith("rtsp://"))
@@ -46,13 +50,28 @@ foreach (TrackInfo t in tracks)
         Console.WriteLine($"track {t.TrackNumber}: {t.TrackCategory} {t.TrackType} {t.Audio.SampleFrequency} Hz, {t.Audio.Channels} channel(s)");
     else
         Console.WriteLine($"track {t.TrackNumber}: {t.TrackCategory} {t.TrackType} {t.Video.Width}x{t.Video.Height} at {t.Video.Framerate} fps");
-    for (int n = 0; n < 5; n++)
+    for (int n = 0; n < 5 && args.Length < 2; n++)
     {
         MediaPackage frame = reader.GetNextFrame(t.TrackNumber);
         if (frame == null)
             break;
         Console.WriteLine($"  frame at {frame.startTime:0.000} s, {frame.Buffer.Length} bytes");
     }
+}
+if (args.Length > 1)
+{
+    // Every frame, in time order, into the AVI file; FLV tags say which video frames are key frames.
+    List<(TrackInfo Track, MediaPackage Frame)> frames = new List<(TrackInfo, MediaPackage)>();
+    foreach (TrackInfo t in tracks)
+        for (MediaPackage frame = reader.GetNextFrame(t.TrackNumber); frame != null; frame = reader.GetNextFrame(t.TrackNumber))
+            frames.Add((t, frame));
+    using AVIWriter avi = new AVIWriter(args[1]);
+    avi.Init();
+    foreach ((TrackInfo t, MediaPackage frame) in frames.OrderBy(f => f.Frame.startTime))
+        avi.WriteTrack(t, frame, t.TrackCategory == TrackCategories.Audio || (frame.ExtendedInfo as FLVTag)?.videoTag.FrameType == FLVFrameTypes.KeyFrame);
+    foreach (TrackInfo t in tracks)
+        avi.EndTrack(t);
+    Console.WriteLine($"wrote {frames.Count} frames to {args[1]}");
 }
 return 0;
 

@@ -3,7 +3,7 @@ namespace GarriTor.Writer
     using System;
     using System.Runtime.InteropServices;
 
-    public partial class AVIWriter : GarriTor.Writer, IDisposable
+    public partial class AVIWriter : GarriTor.Writer.Writer, IDisposable
     {
         private unsafe global::Writer.AVICapsule* writer;
 
