@@ -19,6 +19,16 @@ public class SpeechEncoder : IDisposable
 
 	private readonly DelegateManager delManager;
 
+	public unsafe SpeechEncoder(SpeechCodecs codec)
+	{
+		sdCodec = codec;
+		// SpeechCodecs and CodecTypes are numbered alike, one to one.
+		encoderCodec = (global::Encoder.SpeechEncoder.CodecTypes)codec;
+		encoder = Module1.EncoderConstruct((global::Encoder.SpeechEncoder*)Module1.@new((uint)sizeof(global::Encoder.SpeechEncoder)));
+		Module1.EncoderSetCodec(encoder, encoderCodec);
+		delManager = new DelegateManager();
+	}
+
 	/// <summary>
 	/// Destroys the native object, then frees its memory, in that order. The field is not cleared,
 	/// so a second call would free it again.
