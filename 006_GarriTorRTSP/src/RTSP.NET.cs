@@ -404,6 +404,7 @@ namespace GarriTor.RTSP
             clock_ = "";
             time_ = "";
         }
+
         #region public
         /// <summary>
         /// Each part is written only when it differs from the empty string. The clock and time
