@@ -538,14 +538,14 @@ namespace GarriTor.RTSP
             return text.Length;
 
          int length = headerEnd + 4;
+         // The lines go through the messages' own header parser; other lines are kept by the
+         // scratch message and dropped with it.
+         RTSPResponse headers = new RTSPResponse();
          foreach (string line in text.Substring(0, headerEnd).Split("\r\n"))
          {
-            if (line.ToUpper().StartsWith("CONTENT-LENGTH:"))
-            {
-               ContentLength contentLength = new ContentLength();
-               contentLength.Parse(line.Substring("CONTENT-LENGTH:".Length).Trim());
+            ContentLength contentLength = headers.ParseHeader(line) as ContentLength;
+            if (contentLength != null)
                length += contentLength.Length;
-            }
          }
          return Math.Min(length, text.Length);
       }

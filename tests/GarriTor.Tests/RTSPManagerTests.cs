@@ -71,12 +71,10 @@ public class RTSPManagerTests : IDisposable
         listener.Stop();
     }
 
-    void Describe(RTSPManager rtsp, string sdp = null)
+    void Describe(RTSPManager rtsp, string sdp = SDPTests.Sdp)
     {
         rtsp.SendDescribe();
-        string describe = Request();
-        Answer(RTSPMessageTests.DescribeReply(int.Parse(Header(describe, "CSeq")), Url + "/").Replace(SDPTests.Sdp, sdp ?? SDPTests.Sdp)
-            .Replace("Content-Length: " + SDPTests.Sdp.Length, "Content-Length: " + (sdp ?? SDPTests.Sdp).Length));
+        Answer(RTSPMessageTests.DescribeReply(int.Parse(Header(Request(), "CSeq")), Url + "/", sdp));
         Assert.Equal(200, NextReply().ResponseLine.ResponseCode);
     }
 

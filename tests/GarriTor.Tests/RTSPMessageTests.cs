@@ -7,10 +7,10 @@ using Xunit;
 public class RTSPMessageTests
 {
     // As the GStreamer RTSP server sends a DESCRIBE reply, with CSeq moved after other headers.
-    internal static string DescribeReply(int cseq, string contentBase = "rtsp://127.0.0.1:8554/test/") =>
+    internal static string DescribeReply(int cseq, string contentBase = "rtsp://127.0.0.1:8554/test/", string sdp = SDPTests.Sdp) =>
         "RTSP/1.0 200 OK\r\nContent-Type: application/sdp\r\nContent-Base: " + contentBase + "\r\n" +
         "Server: GStreamer RTSP server\r\nDate: Mon, 14 Dec 2026 09:17:15 GMT\r\nCSeq: " + cseq + "\r\n" +
-        "Content-Length: " + SDPTests.Sdp.Length + "\r\n\r\n" + SDPTests.Sdp;
+        "Content-Length: " + sdp.Length + "\r\n\r\n" + sdp;
 
     static string Md5(string s) => Convert.ToHexString(MD5.HashData(Encoding.ASCII.GetBytes(s))).ToLowerInvariant();
 

@@ -40,7 +40,8 @@ namespace Writer
         private const int KeyFrameFlag = 0x10;
 
         private readonly FileStream stream;
-        private readonly MemoryStream index = new MemoryStream();
+        /// <summary>The idx1 entries, written as the frames are.</summary>
+        private readonly BinaryWriter index = new BinaryWriter(new MemoryStream());
         private readonly List<IntPtr> tracks = new List<IntPtr>();
         private readonly List<TrackInfo> infos = new List<TrackInfo>();
         /// <summary>Where the "movi" type stands: idx1 offsets count from it.</summary>
@@ -79,8 +80,7 @@ namespace Writer
         /// </summary>
         public AVITrackInfo* Add(TrackInfo info)
         {
-            AVITrackInfo* track = (AVITrackInfo*)Marshal.AllocHGlobal(sizeof(AVITrackInfo));
-            *track = default;
+            AVITrackInfo* track = (AVITrackInfo*)Module1.@new((uint)sizeof(AVITrackInfo));
             track->TrackNumber = info.TrackNumber;
             track->Stream = tracks.Count;
             tracks.Add((IntPtr)track);
@@ -94,11 +94,10 @@ namespace Writer
                 return false;
             bool video = infos[track->Stream].TrackCategory == TrackCategories.Video;
             string id = track->Stream.ToString("00") + (video ? "dc" : "wb");
-            BinaryWriter entry = new BinaryWriter(index);
-            entry.Write(Encoding.ASCII.GetBytes(id));
-            entry.Write(keyFrame ? KeyFrameFlag : 0);
-            entry.Write((int)(stream.Position - moviStart));
-            entry.Write(data.Length);
+            index.Write(Encoding.ASCII.GetBytes(id));
+            index.Write(keyFrame ? KeyFrameFlag : 0);
+            index.Write((int)(stream.Position - moviStart));
+            index.Write(data.Length);
             stream.Write(Chunk(id, data));
             track->Frames++;
             track->MaxFrameSize = Math.Max(track->MaxFrameSize, data.Length);
@@ -116,7 +115,7 @@ namespace Writer
                 if (moviStart != -1)
                 {
                     long moviEnd = stream.Position;
-                    stream.Write(Chunk("idx1", index.ToArray()));
+                    stream.Write(Chunk("idx1", ((MemoryStream)index.BaseStream).ToArray()));
                     stream.Position = 4;
                     stream.Write(BitConverter.GetBytes((int)(stream.Length - 8)));
                     stream.Position = moviStart - 4;
@@ -181,8 +180,8 @@ namespace Writer
                 h.Write((short)(video ? info.Video.Height : 0));
 
                 // H.264 and AAC carry their decoder configuration after the format.
-                byte[] extra = (info.TrackType == TrackTypes.H264 || info.TrackType == TrackTypes.AAC) && (video ? info.Video.DecoderData : info.Audio.DecoderData) != null
-                    ? (video ? info.Video.DecoderData : info.Audio.DecoderData) : new byte[0];
+                byte[] extra = (info.TrackType == TrackTypes.H264 || info.TrackType == TrackTypes.AAC)
+                    ? (video ? info.Video.DecoderData : info.Audio.DecoderData) ?? new byte[0] : new byte[0];
                 MemoryStream strf = new MemoryStream();
                 BinaryWriter f = new BinaryWriter(strf);
                 if (video)

@@ -109,15 +109,11 @@ namespace Reader
             if (track.Next >= track.Sizes.Length)
                 return null;
             int sample = track.Next++;
-            byte[] data = new byte[track.Sizes[sample]];
+            Network.RawPacket* packet = (Network.RawPacket*)Module1.@new((uint)sizeof(Network.RawPacket));
+            packet->Length = track.Sizes[sample];
+            packet->Data = Marshal.AllocHGlobal(Math.Max(packet->Length, 1));
             stream.Position = track.Offsets[sample];
-            stream.ReadExactly(data);
-
-            Network.RawPacket* packet = (Network.RawPacket*)Marshal.AllocHGlobal(sizeof(Network.RawPacket));
-            *packet = default;
-            packet->Data = Marshal.AllocHGlobal(Math.Max(data.Length, 1));
-            Marshal.Copy(data, 0, packet->Data, data.Length);
-            packet->Length = data.Length;
+            stream.ReadExactly(new Span<byte>((void*)packet->Data, packet->Length));
             packet->StartTime = (double)track.Times[sample] / track.TimeScale;
             packet->EndTime = (double)track.Times[sample + 1] / track.TimeScale;
             return packet;
@@ -167,10 +163,7 @@ namespace Reader
                 track.Sizes[i] = (int)(fixedSize != 0 ? fixedSize : U32(d, stsz.Start + 12 + 4 * i));
 
             Box stco = Find(d, stbl, "stco");
-            Box co64 = stco == null ? Find(d, stbl, "co64") : null;
-            Box chunks = stco ?? co64;
-            if (chunks == null)
-                throw new InvalidDataException("No stco or co64 box in a track.");
+            Box chunks = stco ?? Find(d, stbl, "co64") ?? throw new InvalidDataException("No stco or co64 box in a track.");
             long[] chunkOffsets = new long[U32(d, chunks.Start + 4)];
             for (int i = 0; i < chunkOffsets.Length; i++)
                 chunkOffsets[i] = stco != null ? U32(d, chunks.Start + 8 + 4 * i) : (long)U64(d, chunks.Start + 8 + 8 * i);
@@ -300,23 +293,14 @@ namespace Reader
             while (pos + 8 <= stream.Length)
             {
                 stream.Position = pos;
-                stream.ReadExactly(header, 0, 8);
-                long size = U32(header, 0);
-                int headerSize = 8;
-                if (size == 1)
-                {
-                    stream.ReadExactly(header, 8, 8);
-                    size = (long)U64(header, 8);
-                    headerSize = 16;
-                }
-                else if (size == 0)
-                {
-                    size = stream.Length - pos;
-                }
-                if (size < headerSize)
-                    throw new InvalidDataException("A box is shorter than its header.");
+                // A box that ends the file may be shorter than the 16 bytes read: what is not
+                // read stays zero.
+                Array.Clear(header);
+                stream.ReadExactly(header, 0, (int)Math.Min(16, stream.Length - pos));
+                long size = BoxSize(header, 0, stream.Length - pos, out int headerSize);
                 if (Encoding.ASCII.GetString(header, 4, 4) == type)
                 {
+                    stream.Position = pos + headerSize;
                     byte[] box = new byte[size - headerSize];
                     stream.ReadExactly(box);
                     return box;
@@ -330,22 +314,34 @@ namespace Reader
         {
             while (start + 8 <= end)
             {
-                long size = U32(d, start);
-                int headerSize = 8;
-                if (size == 1)
-                {
-                    size = (long)U64(d, start + 8);
-                    headerSize = 16;
-                }
-                else if (size == 0)
-                {
-                    size = end - start;
-                }
-                if (size < headerSize || start + size > end)
+                long size = BoxSize(d, start, end - start, out int headerSize);
+                if (start + size > end)
                     throw new InvalidDataException("A box runs past the box that holds it.");
                 yield return new Box { Type = Encoding.ASCII.GetString(d, start + 4, 4), Start = start + headerSize, End = start + (int)size };
                 start += (int)size;
             }
+        }
+
+        /// <summary>
+        /// The size of the box at i, and the length of its header: a size of 1 means a 64-bit size
+        /// follows the type, 0 that the box takes the rest, the left bytes.
+        /// </summary>
+        private static long BoxSize(byte[] d, int i, long left, out int headerSize)
+        {
+            long size = U32(d, i);
+            headerSize = 8;
+            if (size == 1)
+            {
+                size = (long)U64(d, i + 8);
+                headerSize = 16;
+            }
+            else if (size == 0)
+            {
+                size = left;
+            }
+            if (size < headerSize)
+                throw new InvalidDataException("A box is shorter than its header.");
+            return size;
         }
 
         /// <summary>
