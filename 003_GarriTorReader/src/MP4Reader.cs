@@ -113,8 +113,8 @@ namespace GarriTor.Reader
             else
             {
                 package = new GarriTor.MediaPackage();
-                // Length is read from offset 0x8 and the data address, pointer-sized, from offset
-                // 0x10. The bytes are copied into a managed array so the returned package does not depend on
+                // Length is read from offset 0x8 and the whole data address from 0x10. The bytes
+                // are copied into a managed array so the returned package does not depend on
                 // native memory once the packet is freed below. A zero length gives an empty
                 // buffer.
                 buffer = new byte[*((int*)(((byte*)rawPacket) + 0x8))];
