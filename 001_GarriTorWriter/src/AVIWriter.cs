@@ -25,6 +25,7 @@ namespace GarriTor.Writer
                 // it.
                 NativeMethods.DestroyCapsule(capsule);
                 NativeMethods.Delete(capsule);
+                writer = null;
             }
         }
 

@@ -42,9 +42,9 @@ namespace GarriTor.RTSP
 #region CONTRACT ParseHeaderStringList : Parse headerStringList 
 
 		/// <summary>
-		/// Splits the text at LF into raw header lines. A line starting with CR is the blank line
-		/// that ends the headers; the rest becomes the body only when more than two characters
-		/// remain after it.
+		/// Splits the text at LF into raw header lines. An empty line or one starting with CR is the
+		/// blank line that ends the headers; the rest becomes the body only when more than two
+		/// characters remain after it.
 		/// </summary>
 		public void ParseHeaderStringList(string stringToParse)
 		{
@@ -56,8 +56,8 @@ namespace GarriTor.RTSP
 			{
 				string delim = "\n";
 				headerString = ParserHelper.NextStringByToken(stringToParse, ref currPosition, delim);
-				// Throws on an empty line, for example two LFs in a row with no CR between them.
-				if (headerString[0] == '\r')
+				// An empty line comes from two LFs in a row with no CR between them.
+				if (headerString.Length == 0 || headerString[0] == '\r')
 				{
 					if (currPosition + 2 < stringToParse.Length)
 					{

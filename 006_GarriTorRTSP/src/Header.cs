@@ -135,7 +135,7 @@ namespace GarriTor.RTSP
 			// Any type other than BASIC, UNKNOWN included, is written in the Digest form.
 			if(authtype == (int) AuthenticationTypes.BASIC) {
 				String realm = realm_;
-				sb.AppendFormat("Basic {0}{1}", ParserHelper.Quote(realm),ParserHelper.CarriageReturnLineFeed);
+				sb.AppendFormat("Basic realm={0}{1}", ParserHelper.Quote(realm),ParserHelper.CarriageReturnLineFeed);
 			}
 			else {
 				String nonce = nonce_;

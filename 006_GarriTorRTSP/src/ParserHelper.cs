@@ -173,9 +173,9 @@ namespace GarriTor.RTSP
 			// non-ASCII text can give different bytes in the two helpers.
 			result = md5.ComputeHash(System.Text.Encoding.Default.GetBytes(str));
 
-			// Raw digest bytes above 127 cannot be represented in ASCII, so this string cannot
-			// carry the full hash value.
-			return System.Text.Encoding.ASCII.GetString(result);
+			// Each raw digest byte becomes the character of the same value, so bytes above 127
+			// are kept.
+			return System.Text.Encoding.Latin1.GetString(result);
 		}
 		public static string ToMD5Hex(string str)
 		{

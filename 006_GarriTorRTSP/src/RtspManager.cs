@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using GarriTor.Network;
 using GarriTor.SDP;
@@ -37,6 +39,7 @@ namespace GarriTor.RTSP
       private IPEndPoint remoteEndpoint;
       private UDPSocket udpSocket;
       private TCPSocket tcpSocket;
+      private Thread receiverThread;
       private Semaphore receiveSemaphore;
       private Mutex receiveMutex;
       /// <summary>
@@ -46,7 +49,8 @@ namespace GarriTor.RTSP
       private List<RTSPMessage> messageList;
       /// <summary>
       /// Every sent request is kept here so replies can be matched by CSeq; entries are never
-      /// removed, so the list grows for the life of the manager.
+      /// removed, so the list grows for the life of the manager. Send adds to it on the caller's
+      /// thread while the dispatcher reads it, so both lock it.
       /// </summary>
       private List<RTSPRequest> requestList;
       private List<TrackInfo> trackList;
@@ -77,12 +81,15 @@ namespace GarriTor.RTSP
 
       /// <summary>
       /// Stop runs first so the worker loops see isRunning false before the semaphore and sockets
-      /// they use are disposed.
+      /// they use are disposed; the receiver thread, which may be about to release the semaphore,
+      /// is waited for.
       /// </summary>
       private void ReleaseResources()
       {
          if (isRunning)
             Stop();
+         if (receiverThread != null)
+            receiverThread.Join();
 
          if (receiveSemaphore != null)
             receiveSemaphore.Dispose();
@@ -230,9 +237,9 @@ namespace GarriTor.RTSP
          rangeHeader = new Range();
          // A timeTo of 0 means play to the end, sending an open range such as "10-".
          if (timeTo == 0)
-            rangeHeader.Npt = timeFrom.ToString() + "-";
+            rangeHeader.Npt = timeFrom.ToString(CultureInfo.InvariantCulture) + "-";
          else
-            rangeHeader.Npt = timeFrom.ToString() + "-" + timeTo.ToString();
+            rangeHeader.Npt = timeFrom.ToString(CultureInfo.InvariantCulture) + "-" + timeTo.ToString(CultureInfo.InvariantCulture);
 
          playMsg.AddBaseHeader(rangeHeader);
 
@@ -287,6 +294,7 @@ namespace GarriTor.RTSP
          readThreadProc = new Thread(new ParameterizedThreadStart(ReceiverThreadProc));
          readThreadProc.Name = "RTSP Receiver Thread";
          readThreadProc.Start(this);
+         receiverThread = readThreadProc;
 
          d = new Thread(new ParameterizedThreadStart(DispatcherThreadProc));
          d.Name = "RTSP Callback Thread";
@@ -303,13 +311,14 @@ namespace GarriTor.RTSP
          // and leave its loop.
          receiveSemaphore.Release();
 
+         // Closing the socket is what unblocks a receiver thread waiting in Receive.
          if (tcpSocket != null)
          {
-            // Closing the socket is what unblocks a receiver thread waiting in Receive; the UDP
-            // socket is not closed here.
             tcpSocket.Shutdown();
             tcpSocket.Close();
          }
+         if (udpSocket != null)
+            udpSocket.Dispose();
       }
 
       public bool Send(BaseMessage msg)
@@ -319,7 +328,8 @@ namespace GarriTor.RTSP
          // Requests are recorded before sending so a fast reply can always find its request by
          // CSeq.
          if (msg.MessageType == MessageTypes.REQUEST)
-            requestList.Add((RTSPRequest)msg);
+            lock (requestList)
+               requestList.Add((RTSPRequest)msg);
 
          string s = msg.ToString();
          a = asciiEncoder.GetBytes(s);
@@ -360,15 +370,18 @@ namespace GarriTor.RTSP
          if (messageSequence == null)
             return null;
 
-         foreach (RTSPRequest rtspRequest in requestList)
+         lock (requestList)
          {
-            originalSequence = rtspRequest.GetCSeq();
-            if (originalSequence == null)
-               continue;
-            if (originalSequence.SequenceNumber == messageSequence.SequenceNumber)
+            foreach (RTSPRequest rtspRequest in requestList)
             {
-               request = rtspRequest;
-               break;
+               originalSequence = rtspRequest.GetCSeq();
+               if (originalSequence == null)
+                  continue;
+               if (originalSequence.SequenceNumber == messageSequence.SequenceNumber)
+               {
+                  request = rtspRequest;
+                  break;
+               }
             }
          }
 
@@ -478,10 +491,10 @@ namespace GarriTor.RTSP
          byte[] bytes = null;
          int receivedBytes;
          RTSPMessage msg = null;
-         string s = null;
+         string s = "";
 
-         // A single read may hold several whole messages, which are parsed one by one; a message
-         // longer than 5000 bytes, or split across reads, is parsed from partial text.
+         // A single read may hold several whole messages, which are parsed one by one; the text
+         // of a message that has not all arrived is kept and the next read added to it.
          bytes = new byte[5000];
 
          while (isRunning)
@@ -504,11 +517,13 @@ namespace GarriTor.RTSP
             if (receivedBytes == 0)
                continue;
 
-            s = asciiEncoder.GetString(bytes, 0, receivedBytes);
+            s += asciiEncoder.GetString(bytes, 0, receivedBytes);
 
             while (s.Length != 0)
             {
                int length = FirstMessageLength(s);
+               if (length > s.Length)
+                  break;
 
                msg = new RTSPMessage();
 
@@ -528,26 +543,27 @@ namespace GarriTor.RTSP
       }
 
       /// <summary>
-      /// The length of the first message in text: its headers, the blank line and the body that
-      /// its Content-Length gives; the whole text when it has no blank line.
+      /// The length of the first message in text: its headers, the blank line (after CR LF or
+      /// bare LF line ends, as the messages' parser takes both) and the body that its
+      /// Content-Length gives; more than the text's length while any of them has not arrived.
       /// </summary>
       private static int FirstMessageLength(string text)
       {
-         int headerEnd = text.IndexOf("\r\n\r\n");
-         if (headerEnd == -1)
-            return text.Length;
+         Match blankLine = Regex.Match(text, "\r?\n\r?\n");
+         if (!blankLine.Success)
+            return text.Length + 1;
 
-         int length = headerEnd + 4;
+         int length = blankLine.Index + blankLine.Length;
          // The lines go through the messages' own header parser; other lines are kept by the
          // scratch message and dropped with it.
          RTSPResponse headers = new RTSPResponse();
-         foreach (string line in text.Substring(0, headerEnd).Split("\r\n"))
+         foreach (string line in text.Substring(0, blankLine.Index).Split('\n'))
          {
             ContentLength contentLength = headers.ParseHeader(line) as ContentLength;
             if (contentLength != null)
                length += contentLength.Length;
          }
-         return Math.Min(length, text.Length);
+         return length;
       }
 
       private void ProcessMessage(RTSPMessage msg)

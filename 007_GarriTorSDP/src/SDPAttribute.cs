@@ -43,8 +43,8 @@ namespace GarriTor.SDP
             tempKeyOrValue = ParserHelper.NextStringByToken(strToParse, ref loc, ":");
             kv_.Key = tempKeyOrValue;
 
-            // Go on only if the key ended exactly at the first ':'; otherwise only the key is set
-            // and parsing stops.
+            // Go on only if the key ended exactly at the first ':'; otherwise, with no ':' at all,
+            // the line is a property and parsing stops.
             int pos = strToParse.IndexOf(":");
             if (pos + 1 == loc)
             {
@@ -52,6 +52,7 @@ namespace GarriTor.SDP
             }
             else
             {
+                isProperty = true;
                 return true;
             }
 
@@ -104,10 +105,10 @@ namespace GarriTor.SDP
             //check if property and append fieldname
             if (this.isProperty)
             {
-                // A property writes only its value; the key and parameters are dropped.
+                // A property writes only its name, the key; the value and parameters are dropped.
                 AttributeKeyValue kvTemp = kv_;
                 //is a property
-                stringBuilder.AppendFormat("{0}{1}", kvTemp.Value, ParserHelper.CarriageReturnLineFeed);
+                stringBuilder.AppendFormat("{0}{1}", kvTemp.Key, ParserHelper.CarriageReturnLineFeed);
                 return stringBuilder.ToString();
             }
 

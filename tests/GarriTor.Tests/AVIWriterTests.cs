@@ -111,6 +111,8 @@ public class AVIWriterTests
             Assert.True(writer.WriteTrack(track, frame));
             writer.EndTrack(track);
             Assert.False(writer.WriteTrack(track, frame));
+            // The using block disposes it a second time.
+            writer.Dispose();
         }
         var file = ReadAvi(avi);
         Assert.Single(file.Streams);

@@ -79,5 +79,6 @@ public unsafe class EncoderTests
             (s.InputSampleRate, s.InputChannels, s.InputBitsPerSample, s.MaximumInputDataLength, s.OutputBitrate, s.PacketDuration, s.PayloadType));
         Assert.True(s.Init());
         s.Dispose();
+        s.Dispose();
     }
 }

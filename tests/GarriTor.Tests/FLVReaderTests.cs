@@ -43,6 +43,14 @@ public class FLVReaderTests
         Assert.Equal((64, 48, 10.0), (video.Video.Width, video.Video.Height, video.Video.Framerate));
         Assert.Equal(3.0, (double)r.ScriptDataTag.ObjectValues["duration"].DataValue, 1);
         Assert.Equal("Lavf59.27.100", r.ScriptDataTag.ObjectValues["encoder"].DataValue);
+
+        // Without a framerate entry the frame rate stays unknown.
+        byte[] file = File.ReadAllBytes(Data("flv1_mp3.flv"));
+        int at = System.Text.Encoding.ASCII.GetString(file).IndexOf("framerate");
+        file[at] = (byte)'F';
+        using FLVReader noRate = new FLVReader();
+        Assert.True(noRate.Init(new MemoryStream(file)));
+        Assert.Equal(0.0, noRate.GetTrack(1).Video.Framerate);
     }
 
     [Fact]
@@ -156,6 +164,9 @@ public class FLVReaderTests
         void Name(string s) { body.WriteByte(0); body.WriteByte((byte)s.Length); body.Write(System.Text.Encoding.ASCII.GetBytes(s)); }
         body.WriteByte(2); Name("onMetaData");
         body.WriteByte(8); body.Write(new byte[] { 0, 0, 0, 3 });
+        // A date and a long string, whose values are skipped.
+        Name("created"); body.WriteByte(11); body.Write(new byte[10]);
+        Name("notes"); body.WriteByte(12); body.Write(new byte[] { 0, 0, 0, 1, 0x79 });
         Name("width"); body.WriteByte(0); byte[] d = BitConverter.GetBytes(320.0); Array.Reverse(d); body.Write(d);
         Name("stereo"); body.WriteByte(1); body.WriteByte(1);
         Name("encoder"); body.WriteByte(2); Name("x");
@@ -169,5 +180,10 @@ public class FLVReaderTests
         Assert.Equal(320.0, t.ObjectValues["width"].DataValue);
         Assert.Equal(true, t.ObjectValues["stereo"].DataValue);
         Assert.Equal("x", t.ObjectValues["encoder"].DataValue);
+
+        // A script tag of another name is read the same way.
+        System.Text.Encoding.ASCII.GetBytes("onCuePoint").CopyTo(tag, 14);
+        offset = 0;
+        Assert.Equal(320.0, new FLVTag(tag, ref offset).ObjectValues["width"].DataValue);
     }
 }

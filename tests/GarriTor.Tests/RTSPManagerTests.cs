@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using GarriTor.RTSP;
 using Xunit;
 
@@ -155,6 +157,9 @@ public class RTSPManagerTests : IDisposable
         byte[] reply = Encoding.ASCII.GetBytes(Reply(Header(options, "CSeq")));
         server.Send(reply, reply.Length, client);
         Assert.Equal(200, NextReply().ResponseLine.ResponseCode);
+        // Stop closes the socket, which ends the receiver's wait and frees the port.
+        rtsp.Stop();
+        new UdpClient(client).Dispose();
     }
 
     [Fact]
@@ -174,7 +179,12 @@ public class RTSPManagerTests : IDisposable
         Assert.Equal(0u, rtsp.GetTrackCount());
         // Content-Base replaces the session URL; PLAY goes to it.
         Describe(rtsp);
+        // The times are written with a point under a culture whose decimal separator is a comma.
+        CultureInfo culture = CultureInfo.CurrentCulture, comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        comma.NumberFormat.NumberDecimalSeparator = ",";
+        CultureInfo.CurrentCulture = comma;
         rtsp.Send(rtsp.CreatePlay(1.5, 3));
+        CultureInfo.CurrentCulture = culture;
         string play = Request();
         Assert.StartsWith("PLAY " + Url + "/ RTSP/1.0", play);
         Assert.Equal("npt=1.5-3", Header(play, "Range"));
@@ -183,5 +193,17 @@ public class RTSPManagerTests : IDisposable
         rtsp.Send(rtsp.CreateTeardown());
         Assert.StartsWith("TEARDOWN rtsp://127.0.0.1:1/agg RTSP/1.0", Request());
         Assert.Equal("rtsp://127.0.0.1:1/agg", rtsp.GetTrackInfo(3).aggreateURL.ToString());
+        // A reply that arrives in two reads is parsed whole, with CR LF or bare LF line ends.
+        foreach (string lineEnd in new[] { "\r\n", "\n" })
+        {
+            rtsp.SendDescribe();
+            string sdp = SDPTests.Sdp.Replace("\r\n", lineEnd);
+            string reply = RTSPMessageTests.DescribeReply(int.Parse(Header(Request(), "CSeq")), Url + "/", sdp).Replace("\r\n", lineEnd);
+            Answer(reply.Substring(0, 100));
+            Thread.Sleep(300);
+            Answer(reply.Substring(100));
+            Assert.Equal(200, NextReply().ResponseLine.ResponseCode);
+        }
+        Assert.Equal(8u, rtsp.GetTrackCount());
     }
 }

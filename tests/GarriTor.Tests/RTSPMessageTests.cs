@@ -89,6 +89,12 @@ public class RTSPMessageTests
         Assert.True(parsed.Parse(auth.ToString().Substring("Authorization: ".Length)));
         Assert.Equal(("u", "rtsp://127.0.0.1:8554/test", expected), (parsed.Username, parsed.URI, parsed.Response));
         Assert.False(new WwwAuth().Parse("Negotiate abc"));
+
+        // Printed challenges read back; the raw digest keeps its bytes above 127.
+        WwwAuth printed = new WwwAuth();
+        Assert.True(printed.Parse(basic.ToString().Substring("WWW-Authenticate: ".Length)));
+        Assert.Equal("GStreamer RTSP Server", printed.Realm);
+        Assert.Equal(MD5.HashData(Encoding.ASCII.GetBytes("a")), Array.ConvertAll(ParserHelper.ToMD5("a").ToCharArray(), c => (byte)c));
     }
 
     [Fact]
@@ -129,5 +135,10 @@ public class RTSPMessageTests
         Assert.True(withBody.Parse(DescribeReply(1)));
         Assert.True(withBody.hasContent);
         Assert.Equal(SDPTests.Sdp, withBody.Sdp.ToString());
+
+        RTSPResponse bareLf = new RTSPResponse();
+        Assert.True(bareLf.Parse(DescribeReply(1).Replace("\r\n", "\n")));
+        Assert.Equal(1, bareLf.GetCSeq().SequenceNumber);
+        Assert.Equal("stream=1", bareLf.Sdp.FindMedia("audio").FindAttribute("control").KeyValue.Value);
     }
 }

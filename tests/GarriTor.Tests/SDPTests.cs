@@ -55,6 +55,11 @@ public class SDPTests
         SDPAttribute property = new SDPAttribute();
         property.Parse("recvonly:");
         Assert.True(property.IsProperty);
+        Assert.Equal("a=recvonly\r\n", property.ToString());
+        property = new SDPAttribute();
+        property.Parse("sendonly");
+        Assert.True(property.IsProperty);
+        Assert.Equal("a=sendonly\r\n", property.ToString());
 
         SDPAttribute x = new SDPAttribute();
         x.Parse("x-custom:one two;three");

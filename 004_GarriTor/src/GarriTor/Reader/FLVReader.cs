@@ -205,7 +205,10 @@ namespace GarriTor.Reader
                 return false;
             }
             if (header[0] != 0x46 || header[1] != 0x4C || header[2] != 0x56)
+            {
+                Close();
                 return false;
+            }
             //I only want to know if there's Audio and/or Video...
             bool HasAudio = (header[4] & 4) == 4 ? true : false;
             bool HasVideo = (header[4] & 1) == 1 ? true : false; 
@@ -233,7 +236,10 @@ namespace GarriTor.Reader
             {
                 FLVTag AudioDataTag = ReadNextTagType(FLVTagTypes.AudioData);
                 if (AudioDataTag == null)
+                {
+                    Close();
                     return false; //Found no Audio Tag??
+                }
 
                 _trackcount++;
                 Array.Resize(ref Tracks, (int)_trackcount);
@@ -329,7 +335,10 @@ namespace GarriTor.Reader
                     {
                         VideoDataTag = ReadNextTagType(FLVTagTypes.VideoData);
                         if (VideoDataTag == null)
+                        {
+                            Close();
                             return false; //Found no Video Tag
+                        }
                     }
                     while (VideoDataTag.videoTag.FrameType != FLVFrameTypes.KeyFrame);
                 }
@@ -396,8 +405,8 @@ namespace GarriTor.Reader
 
                 if (ScriptData.ObjectValues.ContainsKey("framerate"))
                     track.Video.Framerate = (double)ScriptData.ObjectValues["framerate"].DataValue;
-                else if (ScriptData.ObjectValues.ContainsKey("audiodatarate"))
-                    track.Video.Framerate = (double)ScriptData.ObjectValues["audiodatarate"].DataValue;
+                else if (ScriptData.ObjectValues.ContainsKey("videoframerate"))
+                    track.Video.Framerate = (double)ScriptData.ObjectValues["videoframerate"].DataValue;
             }
 
             foreach (FLVTag ft in FrameBuffer.ToArray())

@@ -65,6 +65,8 @@ namespace GarriTor.Reader
                         }
                         else
                         {
+                            index += length;
+
                             Parse_ECMAArray(buffer, ref index);
                             break;
                         }
@@ -227,6 +229,19 @@ namespace GarriTor.Reader
                         }
 
                         return new ObjectDataReference(obList);
+                    }
+                case ScriptDataValuesTypes.SDV_Reference:
+                    index += 2;
+                    return null;
+                case ScriptDataValuesTypes.SDDV_Date:
+                    index += 10;
+                    return null;
+                case ScriptDataValuesTypes.SDV_Long:
+                    {
+                        uint size = Read32(Buffer, ref index);
+                        index += size;
+
+                        return null;
                     }
                 default:
                     return null;

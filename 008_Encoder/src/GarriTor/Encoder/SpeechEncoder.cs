@@ -30,8 +30,8 @@ public class SpeechEncoder : IDisposable
 	}
 
 	/// <summary>
-	/// Destroys the native object, then frees its memory, in that order. The field is not cleared,
-	/// so a second call would free it again.
+	/// Destroys the native object, then frees its memory, in that order. The field is cleared, so
+	/// a second call frees nothing.
 	/// </summary>
 	private unsafe void ReleaseNativeEncoder()
 	{
@@ -40,6 +40,7 @@ public class SpeechEncoder : IDisposable
 		{
 			Module1.EncoderDestroy(ptr);
 			Module1.delete((void*)ptr);
+			encoder = null;
 		}
 	}
 
