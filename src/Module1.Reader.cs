@@ -10,7 +10,7 @@ internal partial class Module1
 	/// <summary>
 	/// The next sample of track p1 as a packet, or null after the last one; p2 is not used.
 	/// </summary>
-	public unsafe static Network.RawPacket* eh(Reader.MP4Reader* p0, uint p1, [MarshalAs(UnmanagedType.U1)] bool p2)
+	public unsafe static Network.RawPacket* MP4ReaderGetNextPacket(Reader.MP4Reader* p0, uint p1, [MarshalAs(UnmanagedType.U1)] bool p2)
 	{
 		Reader.MP4File file = Reader.MP4Reader.Get(p0);
 		if (p1 >= file.Tracks.Count)
@@ -23,7 +23,7 @@ internal partial class Module1
 	/// <summary>
 	/// The number of audio and video tracks.
 	/// </summary>
-	public unsafe static uint em(Reader.MP4Reader* p0)
+	public unsafe static uint MP4ReaderGetTrackCount(Reader.MP4Reader* p0)
 	{
 		return (uint)Reader.MP4Reader.Get(p0).Tracks.Count;
 	}
@@ -31,7 +31,7 @@ internal partial class Module1
 	/// <summary>
 	/// Moves every track to the sample at p1 seconds.
 	/// </summary>
-	public unsafe static void ds(Reader.MP4Reader* p0, double p1)
+	public unsafe static void MP4ReaderSeek(Reader.MP4Reader* p0, double p1)
 	{
 		Reader.MP4Reader.Get(p0).Seek(p1);
 	}
@@ -39,7 +39,7 @@ internal partial class Module1
 	/// <summary>
 	/// Closes the file and lets the managed reader go.
 	/// </summary>
-	public unsafe static void ek(Reader.MP4Reader* p0)
+	public unsafe static void MP4ReaderDestroy(Reader.MP4Reader* p0)
 	{
 		GCHandle file = GCHandle.FromIntPtr(p0->File);
 		((Reader.MP4File)file.Target).Dispose();
@@ -49,7 +49,7 @@ internal partial class Module1
 	/// <summary>
 	/// Frees the packet's data when FreeData is set.
 	/// </summary>
-	public unsafe static void eg(Network.RawPacket* p0)
+	public unsafe static void RawPacketDestroy(Network.RawPacket* p0)
 	{
 		if (p0->FreeData != 0)
 		{

@@ -5,7 +5,8 @@ namespace Network
 {
     /// <summary>
     /// One sample in native memory, laid out where GarriTor.Reader.MP4Reader.GetNextFrame reads
-    /// it. Module1.eg frees Data when FreeData is set; Module1.delete frees the packet.
+    /// it. Module1.RawPacketDestroy frees Data when FreeData is set; Module1.delete frees the
+    /// packet.
     /// </summary>
     [StructLayout(LayoutKind.Explicit, Size = 0x40)]
     internal struct RawPacket

@@ -8,7 +8,7 @@ namespace Reader
 {
     /// <summary>
     /// Native half of GarriTor.Reader.MP4Reader: unmanaged memory that holds a GCHandle to the
-    /// parsed file. Module1.ek closes the file and Module1.delete frees this memory.
+    /// parsed file. Module1.MP4ReaderDestroy closes the file and Module1.delete frees this memory.
     /// </summary>
     internal unsafe struct MP4Reader
     {

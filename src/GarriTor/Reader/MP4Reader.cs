@@ -103,7 +103,7 @@ namespace GarriTor.Reader
             GarriTor.MediaPackage package = null;
             global::Network.RawPacket* packetToDelete;
             byte[] buffer = null;
-            rawPacket = global::Module1.eh(this.reader, track, false);
+            rawPacket = global::Module1.MP4ReaderGetNextPacket(this.reader, track, false);
             GarriTor.MediaPackage result;
             // When no frame is available, the caller gets null and nothing is freed.
             if (rawPacket == null)
@@ -129,7 +129,7 @@ namespace GarriTor.Reader
                 packetToDelete = rawPacket;
                 if (packetToDelete != null)
                 {
-                    global::Module1.eg(packetToDelete);
+                    global::Module1.RawPacketDestroy(packetToDelete);
                     global::Module1.delete((void*)packetToDelete);
                 }
                 result = package;
@@ -156,7 +156,7 @@ namespace GarriTor.Reader
         {
             get
             {
-                uint count = global::Module1.em(this.reader);
+                uint count = global::Module1.MP4ReaderGetTrackCount(this.reader);
                 return count;
             }
         }
@@ -190,7 +190,7 @@ namespace GarriTor.Reader
             set
             {
                 // The value is in seconds and is passed unchanged to the native reader.
-                global::Module1.ds(this.reader, value);
+                global::Module1.MP4ReaderSeek(this.reader, value);
             }
         }
 
@@ -203,7 +203,7 @@ namespace GarriTor.Reader
             global::Reader.MP4Reader* nativeReader = this.reader;
             if (nativeReader != null)
             {
-                global::Module1.ek(nativeReader);
+                global::Module1.MP4ReaderDestroy(nativeReader);
                 global::Module1.delete((void*)nativeReader);
                 this.reader = null;
             }
