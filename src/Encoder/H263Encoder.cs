@@ -1,8 +1,8 @@
 #pragma warning disable 1591
 namespace Encoder {
 	/// <summary>
-	/// Native half of GarriTor.Encoder.H263Encoder: the H.263 encoder's settings, at the byte
-	/// offsets that the wrapper reads and writes.
+	/// Native half of GarriTor.Encoder.H263Encoder: the H.263 encoder's settings, at their native
+	/// byte offsets.
 	/// </summary>
 	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Explicit, Size = 448)]
 	internal struct H263Encoder {

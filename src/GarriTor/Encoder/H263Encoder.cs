@@ -11,68 +11,50 @@ namespace GarriTor.Encoder {
 		}
 		public unsafe H263FramingTypes FramingType {
 			get {
-				H263FramingTypes framingType;
 				// Reads the native framing field as a raw int, so a value outside H263FramingTypes
 				// comes back unchanged rather than failing.
-				global::Encoder.H263Encoder.FrameTypes nativeType = (global::Encoder.H263Encoder.FrameTypes)(*(int*)((nint)encoder + 100));
-				framingType = (H263FramingTypes)nativeType;
-				return framingType;
+				return (H263FramingTypes)encoder->FramingType;
 			}
 			set {
-				*(int*)((nint)encoder + 100) = (int)value;
+				encoder->FramingType = (global::Encoder.H263Encoder.FrameTypes)value;
 			}
 		}
 		public unsafe bool AdvancedIntraPrediction {
 			[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
 			get {
-				int flag;
 				// Any positive native value counts as enabled; zero or negative reads as disabled.
 				// The setter always writes 1 or 0.
-				if (*(int*)((nint)encoder + 280) > 0) {
-					flag = 1;
-				} else {
-					flag = 0;
-				}
-				bool enabled = flag != 0;
-				return enabled;
+				return encoder->AdvancedIntraPrediction > 0;
 			}
 			[param: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
 			set {
-				*(int*)((nint)encoder + 280) = value ? 1 : 0;
+				encoder->AdvancedIntraPrediction = value ? 1 : 0;
 			}
 		}
 		public unsafe bool AdvancedPrediction {
 			[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
 			get {
-				int flag;
 				// Same rule as AdvancedIntraPrediction: only a positive native value reads as
 				// enabled.
-				if (*(int*)((nint)encoder + 268) > 0) {
-					flag = 1;
-				} else {
-					flag = 0;
-				}
-				bool enabled = flag != 0;
-				return enabled;
+				return encoder->AdvancedPrediction > 0;
 			}
 			[param: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
 			set {
-				*(int*)((nint)encoder + 268) = value ? 1 : 0;
+				encoder->AdvancedPrediction = value ? 1 : 0;
 			}
 		}
 		/// <summary>
 		/// Any control type other than the two handled leaves the native settings untouched.
 		/// </summary>
 		public unsafe void SetRateControl(RateControlTypes controlType, int IQuantizer, int PQuantizer) {
-			global::Encoder.H263Encoder* nativeEncoder = encoder;
 			if (controlType == RateControlTypes.CONSTANT_QUALITY) {
-				*(int*)((nint)nativeEncoder + 300) = 0;
-				*(int*)((nint)nativeEncoder + 232) = IQuantizer;
-				*(int*)((nint)nativeEncoder + 236) = PQuantizer;
+				encoder->RateControlMode = 0;
+				encoder->IQuantizer = IQuantizer;
+				encoder->PQuantizer = PQuantizer;
 			} else if (controlType == RateControlTypes.CONSTANT_BITRATE) {
-				*(int*)((nint)nativeEncoder + 300) = 1;
-				*(int*)((nint)nativeEncoder + 232) = 0;
-				*(int*)((nint)nativeEncoder + 236) = 0;
+				encoder->RateControlMode = 1;
+				encoder->IQuantizer = 0;
+				encoder->PQuantizer = 0;
 			}
 		}
 		/// <summary>
@@ -82,27 +64,21 @@ namespace GarriTor.Encoder {
 		public unsafe bool RemoveStartCodes {
 			[param: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
 			set {
-				*(bool*)((nint)encoder + 440) = value;
+				encoder->RemoveStartCodes = value;
 			}
 			[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
 			get {
-				bool enabled;
-				byte flag = *(byte*)((nint)encoder + 440);
-				enabled = flag != 0;
-				return enabled;
+				return encoder->RemoveStartCodes;
 			}
 		}
 		public unsafe bool MaintainBaseline {
 			[param: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
 			set {
-				*(bool*)((nint)encoder + 104) = value;
+				encoder->MaintainBaseline = value;
 			}
 			[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
 			get {
-				bool enabled;
-				byte flag = *(byte*)((nint)encoder + 104);
-				enabled = flag != 0;
-				return enabled;
+				return encoder->MaintainBaseline;
 			}
 		}
 		/// <summary>

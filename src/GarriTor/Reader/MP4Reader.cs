@@ -113,17 +113,15 @@ namespace GarriTor.Reader
             else
             {
                 package = new GarriTor.MediaPackage();
-                // Length is read from offset 0x8 and the whole data address from 0x10. The bytes
-                // are copied into a managed array so the returned package does not depend on
-                // native memory once the packet is freed below. A zero length gives an empty
-                // buffer.
-                buffer = new byte[*((int*)(((byte*)rawPacket) + 0x8))];
-                System.IntPtr dataPointer = *((System.IntPtr*)(((byte*)rawPacket) + 0x10));
-                Marshal.Copy(dataPointer, buffer, 0, buffer.Length);
-                package.startTime = *((double*)(((byte*)rawPacket) + 0x30));
-                package.endTime = *((double*)(((byte*)rawPacket) + 0x38));
+                // The bytes are copied into a managed array so the returned package does not
+                // depend on native memory once the packet is freed below. A zero length gives an
+                // empty buffer.
+                buffer = new byte[rawPacket->Length];
+                Marshal.Copy(rawPacket->Data, buffer, 0, buffer.Length);
+                package.startTime = rawPacket->StartTime;
+                package.endTime = rawPacket->EndTime;
                 package.Buffer = buffer;
-                *(((byte*)rawPacket) + 0x2a) = 1;
+                rawPacket->FreeData = 1;
                 // The packet is released only after its data and times are copied out, so it is
                 // never read after deletion.
                 packetToDelete = rawPacket;
