@@ -90,7 +90,7 @@ namespace GarriTor.Encoder {
 				try {
 					DestroyEncoder();
 				} finally {
-					((System.IDisposable)delManager).Dispose();
+					delManager.Dispose();
 				}
 			} else {
 				// The non-disposing path frees only native memory and leaves the managed delegate
@@ -100,7 +100,7 @@ namespace GarriTor.Encoder {
 		}
 		public void Dispose() {
 			Dispose(true);
-			System.GC.SuppressFinalize((object)this);
+			System.GC.SuppressFinalize(this);
 		}
 	}
 }

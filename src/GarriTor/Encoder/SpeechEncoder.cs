@@ -35,11 +35,10 @@ public class SpeechEncoder : IDisposable
 	/// </summary>
 	private unsafe void ReleaseNativeEncoder()
 	{
-		global::Encoder.SpeechEncoder* ptr = encoder;
-		if (ptr != null)
+		if (encoder != null)
 		{
-			Module1.EncoderDestroy(ptr);
-			Module1.delete((void*)ptr);
+			Module1.EncoderDestroy(encoder);
+			Module1.delete(encoder);
 			encoder = null;
 		}
 	}
@@ -49,23 +48,20 @@ public class SpeechEncoder : IDisposable
 	{
 		// Settings are expected to be set before Init; false means the native encoder failed to
 		// start.
-		var result = Module1.EncoderInit(encoder);
-		return result;
+		return Module1.EncoderInit(encoder);
 	}
 
 	public unsafe uint InputSampleRate
 	{
 		get
 		{
-			var value = (uint)encoder->InputSampleRate;
-			return value;
+			return (uint)encoder->InputSampleRate;
 		}
 		set
 		{
 			// Values above int.MaxValue wrap to negative when stored, for example 4294967295
 			// becomes -1.
-			int value2 = (int)value;
-			encoder->InputSampleRate = value2;
+			encoder->InputSampleRate = (int)value;
 		}
 	}
 
@@ -73,13 +69,11 @@ public class SpeechEncoder : IDisposable
 	{
 		get
 		{
-			var value = (uint)encoder->InputBitsPerSample;
-			return value;
+			return (uint)encoder->InputBitsPerSample;
 		}
 		set
 		{
-			int value2 = (int)value;
-			encoder->InputBitsPerSample = value2;
+			encoder->InputBitsPerSample = (int)value;
 		}
 	}
 
@@ -87,13 +81,11 @@ public class SpeechEncoder : IDisposable
 	{
 		get
 		{
-			var value = (uint)encoder->InputChannels;
-			return value;
+			return (uint)encoder->InputChannels;
 		}
 		set
 		{
-			int value2 = (int)value;
-			encoder->InputChannels = value2;
+			encoder->InputChannels = (int)value;
 		}
 	}
 
@@ -101,13 +93,11 @@ public class SpeechEncoder : IDisposable
 	{
 		get
 		{
-			var value = (uint)encoder->InputByteBufferSize;
-			return value;
+			return (uint)encoder->InputByteBufferSize;
 		}
 		set
 		{
-			int value2 = (int)value;
-			encoder->InputByteBufferSize = value2;
+			encoder->InputByteBufferSize = (int)value;
 		}
 	}
 
@@ -115,13 +105,11 @@ public class SpeechEncoder : IDisposable
 	{
 		get
 		{
-			var value = (uint)encoder->OutputBitrate;
-			return value;
+			return (uint)encoder->OutputBitrate;
 		}
 		set
 		{
-			int value2 = (int)value;
-			encoder->OutputBitrate = value2;
+			encoder->OutputBitrate = (int)value;
 		}
 	}
 
@@ -129,13 +117,11 @@ public class SpeechEncoder : IDisposable
 	{
 		get
 		{
-			var value = (uint)encoder->PacketDuration;
-			return value;
+			return (uint)encoder->PacketDuration;
 		}
 		set
 		{
-			int value2 = (int)value;
-			encoder->PacketDuration = value2;
+			encoder->PacketDuration = (int)value;
 		}
 	}
 
@@ -143,13 +129,11 @@ public class SpeechEncoder : IDisposable
 	{
 		get
 		{
-			var value = (uint)encoder->PayloadType;
-			return value;
+			return (uint)encoder->PayloadType;
 		}
 		set
 		{
-			int value2 = (int)value;
-			encoder->PayloadType = value2;
+			encoder->PayloadType = (int)value;
 		}
 	}
 
@@ -167,7 +151,7 @@ public class SpeechEncoder : IDisposable
 			}
 			finally
 			{
-				((IDisposable)delManager).Dispose();
+				delManager.Dispose();
 			}
 		}
 	}

@@ -15,8 +15,7 @@ namespace GarriTor.Encoder
         {
             get
             {
-                int @int = Module1.get_InputSampleFrequency(this.encoder);
-                return @int;
+                return Module1.get_InputSampleFrequency(this.encoder);
             }
             set
             {
@@ -28,8 +27,7 @@ namespace GarriTor.Encoder
         {
             get
             {
-                int @int = Module1.get_InputChannels(this.encoder);
-                return @int;
+                return Module1.get_InputChannels(this.encoder);
             }
             set
             {
@@ -41,8 +39,7 @@ namespace GarriTor.Encoder
         {
             get
             {
-                int @int = Module1.get_InputBitsPerSample(this.encoder);
-                return @int;
+                return Module1.get_InputBitsPerSample(this.encoder);
             }
             set
             {
@@ -54,8 +51,7 @@ namespace GarriTor.Encoder
         {
             get
             {
-                int @int = Module1.get_OutputBitrate(this.encoder);
-                return @int;
+                return Module1.get_OutputBitrate(this.encoder);
             }
             set
             {
@@ -67,8 +63,7 @@ namespace GarriTor.Encoder
         {
             get
             {
-                int @int = Module1.get_Layer(this.encoder);
-                return @int;
+                return Module1.get_Layer(this.encoder);
             }
             set
             {
@@ -83,8 +78,7 @@ namespace GarriTor.Encoder
 			[return: MarshalAs(UnmanagedType.U1)]
 			get
             {
-                bool flag = Module1.get_MPEG1Upsample(this.encoder);
-                return flag;
+                return Module1.get_MPEG1Upsample(this.encoder);
             }
             [param: MarshalAs(UnmanagedType.U1)]
 			set
@@ -98,10 +92,9 @@ namespace GarriTor.Encoder
 			get
 			{
 				BitrateModes result;
-				int num = Module1.get_BitrateMode(this.encoder);
 				// Any nonzero value from the native side reads as variable, so a third native mode
 				// would also report VARIABLE_BITRATE.
-				if (num == 0)
+				if (Module1.get_BitrateMode(this.encoder) == 0)
 				{
 					result = BitrateModes.CONSTANT_BITRATE;
 				}
@@ -131,8 +124,7 @@ namespace GarriTor.Encoder
 			[return: MarshalAs(UnmanagedType.U1)]
 			get
             {
-                bool flag = Module1.get_LowPassFilter(this.encoder);
-                return flag;
+                return Module1.get_LowPassFilter(this.encoder);
             }
             [param: MarshalAs(UnmanagedType.U1)]
 			set
@@ -146,8 +138,7 @@ namespace GarriTor.Encoder
 			[return: MarshalAs(UnmanagedType.U1)]
 			get
             {
-                bool flag = Module1.get_AdvancedNoiseShaping(this.encoder);
-                return flag;
+                return Module1.get_AdvancedNoiseShaping(this.encoder);
             }
             [param: MarshalAs(UnmanagedType.U1)]
 			set
@@ -162,8 +153,7 @@ namespace GarriTor.Encoder
             {
 				// Plain casts in both directions, so the numbers in StereoModes must match
 				// MPEGAEncoder.StereoModes one for one.
-				StereoModes result = (StereoModes)Module1.get_StereoMode(this.encoder);
-                return result;
+				return (StereoModes)Module1.get_StereoMode(this.encoder);
             }
             set
             {
@@ -174,8 +164,7 @@ namespace GarriTor.Encoder
 		[return: MarshalAs(UnmanagedType.U1)]
 		public bool Init()
 		{
-			bool result = Module1.Init(this.encoder);
-			return result;
+			return Module1.Init(this.encoder);
 		}
 
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
@@ -190,7 +179,7 @@ namespace GarriTor.Encoder
 				}
 				finally
 				{
-					((IDisposable)this.delManager).Dispose();
+					this.delManager.Dispose();
 				}
 			}
 			else

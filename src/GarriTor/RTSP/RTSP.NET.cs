@@ -32,10 +32,10 @@ namespace GarriTor.RTSP
             // The request line is split on single spaces into method, URL and version, in that
             // order.
             line = ParserHelper.stripStringFromTerminationCharacters(line);
-            int num = 0;
-            this.methodType_ = ParserHelper.NextStringByToken(line, ref num, " ");
-            this.requestURL_ = new URL(ParserHelper.NextStringByToken(line, ref num, " "));
-            this.version_ = ParserHelper.NextStringByToken(line, ref num, " ");
+            int offset = 0;
+            this.methodType_ = ParserHelper.NextStringByToken(line, ref offset, " ");
+            this.requestURL_ = new URL(ParserHelper.NextStringByToken(line, ref offset, " "));
+            this.version_ = ParserHelper.NextStringByToken(line, ref offset, " ");
             return true;
         }
 
@@ -173,20 +173,20 @@ namespace GarriTor.RTSP
         public override bool Parse(string line)
         {
             string buffer = null;
-            string str2 = null;
+            string scheme = null;
             // Only the line terminators are removed here, and Trim then drops surrounding blanks
             // so the scheme keyword is the first token.
             buffer = ParserHelper.stripStringFromTerminationCharacters(line);
             buffer = buffer.Trim();
             int startIndx = 0;
-            str2 = ParserHelper.NextStringByToken(buffer, ref startIndx, " ");
+            scheme = ParserHelper.NextStringByToken(buffer, ref startIndx, " ");
             // The scheme keyword is matched case-insensitively, so "basic", "Basic" and "BASIC"
             // all select the same branch.
-            if (str2.ToUpper() == "BASIC")
+            if (scheme.ToUpper() == "BASIC")
             {
                 this.AuthType_ = AuthenticationTypes.BASIC;
             }
-            else if (str2.ToUpper() == "DIGEST")
+            else if (scheme.ToUpper() == "DIGEST")
             {
                 this.AuthType_ = AuthenticationTypes.DIGEST;
             }
@@ -361,14 +361,11 @@ namespace GarriTor.RTSP
         public override bool Parse(string line)
         {
             string buffer = null;
-            bool flag2;
             int startIndx = 0;
-            string str2 = "\r";
             // Reads up to the carriage return. A non-numeric value sets the number to 0, but Parse
             // still reports success.
-            buffer = ParserHelper.NextStringByToken(line, ref startIndx, str2);
-            flag2 = int.TryParse(buffer, out this.seqNum_);
-            if (!flag2)
+            buffer = ParserHelper.NextStringByToken(line, ref startIndx, "\r");
+            if (!int.TryParse(buffer, out this.seqNum_))
             {
                 this.seqNum_ = 0;
             }
@@ -848,8 +845,7 @@ namespace GarriTor.RTSP
         public override string ToString()
         {
             string result = null;
-            string sBuffer = this.name_;
-            result = string.Format("User-Agent: {0}{1}", sBuffer, ParserHelper.CarriageReturnLineFeed);
+            result = string.Format("User-Agent: {0}{1}", this.name_, ParserHelper.CarriageReturnLineFeed);
 
             return result;
         }
@@ -858,13 +854,11 @@ namespace GarriTor.RTSP
         public override bool Parse(string line)
         {
             string buffer = null;
-            string sBuffer = null;
             int startIndx = 0;
             buffer = ParserHelper.stripStringFromTerminationCharacters(line);
             // Reads everything up to the carriage return, so any spaces inside the agent name are
             // kept.
-            sBuffer = ParserHelper.NextStringByToken(buffer, ref startIndx, "\r");
-            name_ = sBuffer;
+            name_ = ParserHelper.NextStringByToken(buffer, ref startIndx, "\r");
 
             return true;
         }

@@ -99,11 +99,7 @@ namespace GarriTor.RTSP
          if (udpSocket != null)
             udpSocket.Dispose();
          if (tcpSocket != null)
-         {
-            IDisposable disposableTcpSocket = (object)tcpSocket as IDisposable;
-            if (disposableTcpSocket != null)
-               disposableTcpSocket.Dispose();
-         }
+            tcpSocket.Dispose();
       }
 
       public bool Init(string localAddress, int localPort, string remoteURL)
@@ -285,20 +281,18 @@ namespace GarriTor.RTSP
 
       public bool Start()
       {
-         Thread readThreadProc = null;
-         Thread d = null;
+         Thread dispatcherThread = null;
 
          // Must be set before the threads start, or both loops would exit at once.
          isRunning = true;
 
-         readThreadProc = new Thread(new ParameterizedThreadStart(ReceiverThreadProc));
-         readThreadProc.Name = "RTSP Receiver Thread";
-         readThreadProc.Start(this);
-         receiverThread = readThreadProc;
+         receiverThread = new Thread(new ParameterizedThreadStart(ReceiverThreadProc));
+         receiverThread.Name = "RTSP Receiver Thread";
+         receiverThread.Start(this);
 
-         d = new Thread(new ParameterizedThreadStart(DispatcherThreadProc));
-         d.Name = "RTSP Callback Thread";
-         d.Start(this);
+         dispatcherThread = new Thread(new ParameterizedThreadStart(DispatcherThreadProc));
+         dispatcherThread.Name = "RTSP Callback Thread";
+         dispatcherThread.Start(this);
 
          return true;
       }
@@ -323,7 +317,7 @@ namespace GarriTor.RTSP
 
       public bool Send(BaseMessage msg)
       {
-         byte[] a = null;
+         byte[] bytes = null;
 
          // Requests are recorded before sending so a fast reply can always find its request by
          // CSeq.
@@ -331,16 +325,15 @@ namespace GarriTor.RTSP
             lock (requestList)
                requestList.Add((RTSPRequest)msg);
 
-         string s = msg.ToString();
-         a = asciiEncoder.GetBytes(s);
+         bytes = asciiEncoder.GetBytes(msg.ToString());
 
          if (isTcpConnection)
          {
-            tcpSocket.Send(a);
+            tcpSocket.Send(bytes);
          }
          else
          {
-            udpSocket.Send(a, remoteEndpoint);
+            udpSocket.Send(bytes, remoteEndpoint);
          }
 
          return true;
@@ -441,9 +434,9 @@ namespace GarriTor.RTSP
 
       private static void DispatcherThreadProc(object obj)
       {
-         RTSPManager receiver = obj as RTSPManager;
+         RTSPManager dispatcher = obj as RTSPManager;
 
-         receiver.DispatcherRun();
+         dispatcher.DispatcherRun();
       }
 
       private void DispatcherRun()
@@ -491,7 +484,7 @@ namespace GarriTor.RTSP
          byte[] bytes = null;
          int receivedBytes;
          RTSPMessage msg = null;
-         string s = "";
+         string received = "";
 
          // A single read may hold several whole messages, which are parsed one by one; the text
          // of a message that has not all arrived is kept and the next read added to it.
@@ -517,18 +510,18 @@ namespace GarriTor.RTSP
             if (receivedBytes == 0)
                continue;
 
-            s += asciiEncoder.GetString(bytes, 0, receivedBytes);
+            received += asciiEncoder.GetString(bytes, 0, receivedBytes);
 
-            while (s.Length != 0)
+            while (received.Length != 0)
             {
-               int length = FirstMessageLength(s);
-               if (length > s.Length)
+               int length = FirstMessageLength(received);
+               if (length > received.Length)
                   break;
 
                msg = new RTSPMessage();
 
-               msg.Parse(s.Substring(0, length));
-               s = s.Substring(length);
+               msg.Parse(received.Substring(0, length));
+               received = received.Substring(length);
 
                lock (receiveMutex)
                {
@@ -640,9 +633,7 @@ namespace GarriTor.RTSP
 
          ua = new UserAgent();
 
-         string s = userAgent_;
-
-         ua.Name = s;
+         ua.Name = userAgent_;
 
          msg.AddBaseHeader(ua);
       }
@@ -772,7 +763,7 @@ namespace GarriTor.RTSP
             }
             finally
             {
-               ((IDisposable)delManager).Dispose();
+               delManager.Dispose();
             }
          }
       }

@@ -101,7 +101,6 @@ namespace GarriTor.Reader
         {
             global::Network.RawPacket* rawPacket;
             GarriTor.MediaPackage package = null;
-            global::Network.RawPacket* packetToDelete;
             byte[] buffer = null;
             rawPacket = global::Module1.MP4ReaderGetNextPacket(this.reader, track, false);
             GarriTor.MediaPackage result;
@@ -124,12 +123,8 @@ namespace GarriTor.Reader
                 rawPacket->FreeData = 1;
                 // The packet is released only after its data and times are copied out, so it is
                 // never read after deletion.
-                packetToDelete = rawPacket;
-                if (packetToDelete != null)
-                {
-                    global::Module1.RawPacketDestroy(packetToDelete);
-                    global::Module1.delete((void*)packetToDelete);
-                }
+                global::Module1.RawPacketDestroy(rawPacket);
+                global::Module1.delete(rawPacket);
                 result = package;
             }
             return result;
@@ -142,8 +137,7 @@ namespace GarriTor.Reader
         {
             get
             {
-                string fileName = this.filename_;
-                return fileName;
+                return this.filename_;
             }
         }
 
@@ -154,8 +148,7 @@ namespace GarriTor.Reader
         {
             get
             {
-                uint count = global::Module1.MP4ReaderGetTrackCount(this.reader);
-                return count;
+                return global::Module1.MP4ReaderGetTrackCount(this.reader);
             }
         }
 
@@ -173,8 +166,7 @@ namespace GarriTor.Reader
             {
                 // The uint index is cast to int, and an index outside the array throws
                 // IndexOutOfRangeException.
-                GarriTor.TrackInfo trackInfo = this.tracks[(int)index];
-                return trackInfo;
+                return this.tracks[(int)index];
             }
         }
 
@@ -198,11 +190,10 @@ namespace GarriTor.Reader
         /// </summary>
         private unsafe void Close()
         {
-            global::Reader.MP4Reader* nativeReader = this.reader;
-            if (nativeReader != null)
+            if (this.reader != null)
             {
-                global::Module1.MP4ReaderDestroy(nativeReader);
-                global::Module1.delete((void*)nativeReader);
+                global::Module1.MP4ReaderDestroy(this.reader);
+                global::Module1.delete(this.reader);
                 this.reader = null;
             }
         }
@@ -224,7 +215,7 @@ namespace GarriTor.Reader
                 }
                 finally
                 {
-                    ((IDisposable)this.delManager).Dispose();
+                    this.delManager.Dispose();
                 }
             }
             else

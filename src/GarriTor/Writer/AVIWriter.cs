@@ -17,26 +17,22 @@ namespace GarriTor.Writer
 
         private unsafe void ReleaseOnDispose()
         {
-            global::Writer.AVICapsule* capsule = writer;
-
-            if (capsule != null)
+            if (writer != null)
             {
                 // DestroyCapsule runs while the capsule is still allocated, and Delete comes after
                 // it.
-                NativeMethods.DestroyCapsule(capsule);
-                NativeMethods.Delete(capsule);
+                NativeMethods.DestroyCapsule(writer);
+                NativeMethods.Delete(writer);
                 writer = null;
             }
         }
 
         private unsafe void ReleaseOnFinalize()
         {
-            global::Writer.AVICapsule* capsule = writer;
-
-            if (capsule != null)
+            if (writer != null)
             {
-                NativeMethods.DestroyCapsule(capsule);
-                NativeMethods.Delete(capsule);
+                NativeMethods.DestroyCapsule(writer);
+                NativeMethods.Delete(writer);
             }
         }
 
