@@ -62,8 +62,7 @@ namespace GarriTor.RTSP
 					if (currPosition + 2 < stringToParse.Length)
 					{
 						contentInMessage_ = true;
-						string s = stringToParse.Substring(currPosition);
-						content_ = s;
+						content_ = stringToParse.Substring(currPosition);
 						break;
 					}
 				}
@@ -159,11 +158,11 @@ namespace GarriTor.RTSP
 			string headerName;
 			BaseHeader retBH;
 			GenericHeader retGH;
-			Type t;
+			Type headerClass;
 			string nextToken;
 			string stringtoparse1;
 
-			t = null;
+			headerClass = null;
 			retGH = null;
 			retBH = null;
 			headerName = null;
@@ -187,9 +186,9 @@ namespace GarriTor.RTSP
 				return null;
 
 			// Names are matched in upper case, so "cseq" and "CSeq" both map to the same type.
-			t = GetHeaderByType(headerName.ToUpper());
+			headerClass = GetHeaderByType(headerName.ToUpper());
 			
-			if (t == null)
+			if (headerClass == null)
 			{
 					retGH = new GenericHeader();
 					// The unstripped text is passed on; GenericHeader strips the line endings
@@ -200,7 +199,7 @@ namespace GarriTor.RTSP
 					return null;
 			}
 
-			retBH = (BaseHeader)Activator.CreateInstance(t);
+			retBH = (BaseHeader)Activator.CreateInstance(headerClass);
 
 			// Skips the colon; the value is trimmed so the typed parsers never see the leading
 			// space.
@@ -222,15 +221,13 @@ namespace GarriTor.RTSP
 		public BaseHeader FindHeader(HeaderTypes hType)
 		{
 			BaseHeader retBH = null;
-			BaseHeader p;
 
 			foreach (BaseHeader bh in headerList)
 			{
 				retBH = bh; 
 				if (retBH.HeaderType == hType) 
 				{
-					p = retBH;
-					return p; 
+					return retBH; 
 				}		
 			}
 			return null;
@@ -245,7 +242,6 @@ namespace GarriTor.RTSP
 		public bool DeleteHeader(HeaderTypes htype)
 		{
 			BaseHeader retBH = null;
-			bool p;
 
 			foreach (BaseHeader bh in headerList)
 			{
@@ -253,8 +249,7 @@ namespace GarriTor.RTSP
 				if (retBH.HeaderType == htype) 
 				{
 					headerList.Remove(retBH);
-					p = true;
-					return p; 
+					return true; 
 				}		
 			}
 			return false;
@@ -276,13 +271,9 @@ namespace GarriTor.RTSP
 		[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
 		public bool DeleteGenericHeader(GenericHeader gh)
 		{
-			GenericHeader  g = null ;
-
 			foreach (GenericHeader guh in genericHeaderList)
 			{
-				g = guh;
-
-			if (g == gh)
+			if (guh == gh)
 			{
 				genericHeaderList.Remove(gh);
 				return true;
@@ -300,15 +291,11 @@ namespace GarriTor.RTSP
 		/// </summary>
 		public CSeq GetCSeq()
 		{
-			BaseHeader b = null;
-			CSeq c;
 			foreach (BaseHeader bh in headerList)
 			{
-				b = bh;
-				if ((int)b.HeaderType == (int)HeaderTypes.CSEQ)
+				if (bh.HeaderType == HeaderTypes.CSEQ)
 				{
-					c = (CSeq)b;
-					return c;
+					return (CSeq)bh;
 				}
 				
 			}

@@ -12,8 +12,7 @@ namespace GarriTor.RTSP
 
 		public override String ToString()
 		{
-			String str="";
-			return str;
+			return "";
 		}
         
 		public HeaderTypes HeaderType

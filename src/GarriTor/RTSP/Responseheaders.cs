@@ -34,33 +34,23 @@ namespace GarriTor.RTSP
 		{			
 			 bool retBool;
 			 string  str;
-			 string strToParse;
-			 bool boolRet;
-			 string s;
 
 			int currPosition = 0;
 
-			s = " ";
-			strToParse = ParserHelper.NextStringByToken(line,ref currPosition,s);
-				
-			version_ = strToParse;
+			version_ = ParserHelper.NextStringByToken(line,ref currPosition," ");
 
 			str = ParserHelper.NextStringByToken(line,ref currPosition," ");
 
 
 			// TryParse already sets the out value to 0 on failure; the explicit reset keeps that
 			// rule visible.
-			boolRet = int.TryParse(str, out responseCode_);
-			if(boolRet == false)
+			if(int.TryParse(str, out responseCode_) == false)
 				responseCode_ = 0; 
 			
 
 			// Reading up to CR keeps the remainder of the line, including its inner spaces, as the
 			// status text.
-			s ="\r";
-			str = ParserHelper.NextStringByToken(line,ref currPosition,s);
-
-			responseString_ = str;
+			responseString_ = ParserHelper.NextStringByToken(line,ref currPosition,"\r");
 			retBool = true;
 			return retBool;
 		}
@@ -297,14 +287,11 @@ namespace GarriTor.RTSP
 		public override bool Parse(string line)
 		{
 			bool retBool;
-			string s;
 				
 			int currPosition = 0;			
 
 
-			s ="\r";
-	
-			content = ParserHelper.NextStringByToken(line,ref currPosition,s);
+			content = ParserHelper.NextStringByToken(line,ref currPosition,"\r");
 			
 			retBool = true;
 			return retBool;
@@ -341,10 +328,9 @@ namespace GarriTor.RTSP
 		{
 			string retString = null;	
 		
-			URL u = url_;
 			// If parsing failed, url_ is null and this line throws, so only write a ContentBase
 			// whose Url is set.
-			retString = string.Format("Content-Base: {0}{1}",u.ToString(), ParserHelper.CarriageReturnLineFeed);			
+			retString = string.Format("Content-Base: {0}{1}",url_.ToString(), ParserHelper.CarriageReturnLineFeed);			
 			return retString;
 		}
 
@@ -413,15 +399,13 @@ namespace GarriTor.RTSP
 		{		
 			bool retBool;
 			string nextToken;
-			string str;
 
 
 			int currPosition = 0;
 
 
 			nextToken = "\r";
-			str = ParserHelper.NextStringByToken(line,ref currPosition,nextToken);
-			content = str;
+			content = ParserHelper.NextStringByToken(line,ref currPosition,nextToken);
 			retBool = true;
 			return retBool;
 			
@@ -460,8 +444,7 @@ namespace GarriTor.RTSP
 		{
 			string retString = null;	
 		
-			int l = length_;
-			retString = string.Format("Content-Length: {0}{1}",l, ParserHelper.CarriageReturnLineFeed);			
+			retString = string.Format("Content-Length: {0}{1}",length_, ParserHelper.CarriageReturnLineFeed);			
 			return retString;
 		}
 
@@ -475,7 +458,6 @@ namespace GarriTor.RTSP
 
 			string nextToken;
 			string str;
-			bool boolRet;
 
 			int currPosition = 0;
 
@@ -485,9 +467,7 @@ namespace GarriTor.RTSP
 			str= ParserHelper.NextStringByToken(line,ref currPosition,nextToken);
 			
 			
-			boolRet = int.TryParse(str,out length_);
-
-			if(boolRet == false)
+			if(int.TryParse(str,out length_) == false)
 					length_ = 0;
 			
 			retBool = true;
@@ -542,8 +522,7 @@ namespace GarriTor.RTSP
 		public override string ToString()
 		{
 			string retString = null;
-			System.DateTime d = httpTime_;
-			retString = string.Format("Date: {0}{1}",d.ToString("R"), ParserHelper.CarriageReturnLineFeed);			
+			retString = string.Format("Date: {0}{1}",httpTime_.ToString("R"), ParserHelper.CarriageReturnLineFeed);			
 			return retString;
 		}
 		public System.DateTime HttpTime
@@ -579,8 +558,7 @@ namespace GarriTor.RTSP
 		{
 			string retString = null;	
 		
-			System.DateTime d = httpTime_;
-			retString = string.Format("Expires: {0}{1}",d.ToString("R"), ParserHelper.CarriageReturnLineFeed);			
+			retString = string.Format("Expires: {0}{1}",httpTime_.ToString("R"), ParserHelper.CarriageReturnLineFeed);			
 			return retString;
 		}
 		
@@ -618,8 +596,7 @@ namespace GarriTor.RTSP
 		{
 			string retString = null;	
 		
-			System.DateTime d = httpTime_;
-			retString = string.Format("Last-Modified: {0}{1}",d.ToString("R"), ParserHelper.CarriageReturnLineFeed);			
+			retString = string.Format("Last-Modified: {0}{1}",httpTime_.ToString("R"), ParserHelper.CarriageReturnLineFeed);			
 			return retString;
 		}
 		#region CONTRACT HttpTime : 
@@ -677,15 +654,13 @@ namespace GarriTor.RTSP
 		{
 			bool  retBool;
 			string nextToken;
-			string str;
 
 			int currPosition = 0;
 
 
 			nextToken = "\r";
 		
-			str= ParserHelper.NextStringByToken(line,ref currPosition,nextToken);
-			content = str;	
+			content = ParserHelper.NextStringByToken(line,ref currPosition,nextToken);
 
 			retBool = true;
 			return retBool;
@@ -730,19 +705,13 @@ namespace GarriTor.RTSP
 			
 			bool retBool;
 			string stringToParse = null;
-			string s;
-			string str;
 
 			int currPosition = 0;
 
 			// Line endings are stripped first so the factor carries no trailing CR or LF.
 			stringToParse = ParserHelper.stripStringFromTerminationCharacters(line);
 
-			s = "\r";
-			
-			str = ParserHelper.NextStringByToken(stringToParse,ref currPosition,s);
-
-			factor_ = str;
+			factor_ = ParserHelper.NextStringByToken(stringToParse,ref currPosition,"\r");
 
 			
 			retBool = true;
@@ -770,9 +739,7 @@ public class GenericHeader
 			string stringToParse_ = null;
 			bool retBool;
 			
-			string str;
 			string nextToken;
-			string str1;
 
 			int currPosition = 0;
 
@@ -780,17 +747,13 @@ public class GenericHeader
 			// addresses, stay whole.
 			stringToParse_ = ParserHelper.stripStringFromTerminationCharacters(stringToParse);			
 			nextToken = ":";
-			str = ParserHelper.NextStringByToken(stringToParse_,ref currPosition,nextToken);
-			
-			headerName_ = str;
+			headerName_ = ParserHelper.NextStringByToken(stringToParse_,ref currPosition,nextToken);
 
 
 			// Any space after the colon stays in the value; ToString writes no space of its own,
 			// so a parsed header is written back as read.
 			nextToken = "\r";
-			str1 = ParserHelper.NextStringByToken(stringToParse_,ref currPosition,nextToken);
-		
-			headerValue_ = str1;
+			headerValue_ = ParserHelper.NextStringByToken(stringToParse_,ref currPosition,nextToken);
 
 
 			retBool = true;
@@ -803,9 +766,7 @@ public class GenericHeader
 			StringBuilder retString = null;			
 			retString = new StringBuilder("");
 			
-			string h = headerValue_;
-			string h1 = headerName_;
-			retString.AppendFormat("{0}:{1}{2}",h1, h,ParserHelper.CarriageReturnLineFeed);
+			retString.AppendFormat("{0}:{1}{2}",headerName_, headerValue_,ParserHelper.CarriageReturnLineFeed);
 
 			return retString.ToString();
 		}
