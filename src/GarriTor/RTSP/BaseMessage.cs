@@ -22,7 +22,6 @@ namespace GarriTor.RTSP
 
 		}
 
-		#region CONTRACT MessageType : 
 		public MessageTypes MessageType
 		{
 			get 
@@ -36,10 +35,8 @@ namespace GarriTor.RTSP
 				messageType_ = value; 
 			}
 		}
-#endregion CONTRACT MessageType 
 
 
-#region CONTRACT ParseHeaderStringList : Parse headerStringList 
 
 		/// <summary>
 		/// Splits the text at LF into raw header lines. An empty line or one starting with CR is the
@@ -76,7 +73,6 @@ namespace GarriTor.RTSP
 
 
 		}
-#endregion CONTRACT ParseHeaderStringList : Parse headerStringList 
 
 		[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
 		public abstract bool Parse(string stringToparse);
@@ -85,7 +81,6 @@ namespace GarriTor.RTSP
 		readonly List<string> headerStringList = new List<string>();
 		readonly List<GenericHeader> genericHeaderList = new List<GenericHeader>();
 
-#region CONTRACT StringHeaderCount : 
 		public int StringHeaderCount
 		{
 			get 
@@ -94,16 +89,12 @@ namespace GarriTor.RTSP
 				return retInt; 
 			}
 		}
-		#endregion CONTRACT StringHeaderCount 
-#region CONTRACT StringHeaders : 
 		public string get_StringHeaders(int index)
 		{
 			string retString= headerStringList[index]; 
 			return retString; 
 		}
-#endregion CONTRACT StringHeaders 
 
-#region CONTRACT HeaderCount : 
 		public int HeaderCount
 		{
 			get 
@@ -112,17 +103,13 @@ namespace GarriTor.RTSP
 				return retInt; 
 			}
 		}
-#endregion CONTRACT HeaderCount 
-#region CONTRACT Headers : 
 		public BaseHeader get_Headers(int index)
 		{
 			BaseHeader retStr= headerList[index]; 
 			return retStr; 
 		}
 		
-#endregion CONTRACT Headers 
 		
-#region CONTRACT GenericHeaderCount : 
 		public int GenericHeaderCount
 		{
 			get 
@@ -131,9 +118,7 @@ namespace GarriTor.RTSP
 				return retInt; 
 			}
 		}
-#endregion CONTRACT GenericHeaderCount 
 
-#region CONTRACT GenericHeaders : 
 		[System.Runtime.CompilerServices.IndexerName("GenericHeaders")]
 		public GenericHeader this[int index]
 		{
@@ -144,10 +129,8 @@ namespace GarriTor.RTSP
 			}
 			
 		}
-#endregion CONTRACT GenericHeaders 
 
 		
-#region CONTRACT ParseHeader : circular 
 		/// <summary>
 		/// Returns a typed header for known names. An unknown name is parsed into the generic list
 		/// and null is returned, so null does not always mean failure.
@@ -186,7 +169,7 @@ namespace GarriTor.RTSP
 				return null;
 
 			// Names are matched in upper case, so "cseq" and "CSeq" both map to the same type.
-			headerClass = GetHeaderByType(headerName.ToUpper());
+			headerClass = GetHeaderClassByName(headerName.ToUpper());
 			
 			if (headerClass == null)
 			{
@@ -210,11 +193,9 @@ namespace GarriTor.RTSP
 			else
 				return null;
 		}
-#endregion CONTRACT ParseHeader : 
 
 
 
-#region CONTRACT FindHeader : Route hType FindHeader 
 		/// <summary>
 		/// Returns the first header of the given type only; later duplicates are not reached.
 		/// </summary>
@@ -232,8 +213,6 @@ namespace GarriTor.RTSP
 			}
 			return null;
 		}
-#endregion CONTRACT FindHeader : Route hType FindHeader 
-#region CONTRACT DeleteHeader : 
 		/// <summary>
 		/// Removes only the first match. Returning straight after Remove matters: the list changes
 		/// during the foreach loop, and going on would throw.
@@ -254,20 +233,14 @@ namespace GarriTor.RTSP
 			}
 			return false;
 		}
-#endregion CONTRACT DeleteHeader 
-#region CONTRACT AddBaseHeader : 
 		public void AddBaseHeader(BaseHeader bh)
 		{
 				headerList.Add(bh);
 		}
-#endregion CONTRACT AddBaseHeader 
-#region CONTRACT AddGenericHeader : 
 		public void AddGenericHeader(GenericHeader gh)
 		{
 			genericHeaderList.Add(gh);
 		}
-#endregion CONTRACT AddGenericHeader 
-#region CONTRACT DeleteGenericHeader : 
 		[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
 		public bool DeleteGenericHeader(GenericHeader gh)
 		{
@@ -283,9 +256,7 @@ namespace GarriTor.RTSP
 
 			return false;
 		}
-#endregion CONTRACT DeleteGenericHeader 
 
-#region CONTRACT GetCSeq : constants DataCollection 
 		/// <summary>
 		/// Cast is valid only while the CSEQ type always maps to the CSeq class.
 		/// </summary>
@@ -301,9 +272,7 @@ namespace GarriTor.RTSP
 			}
 			return null;
 		}
-#endregion CONTRACT GetCSeq : constants DataCollection 
 
-#region CONTRACT hasContent : 
 		public bool hasContent
 		{
 			[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
@@ -319,8 +288,6 @@ namespace GarriTor.RTSP
 			}
 
 		}
-		#endregion CONTRACT hasContent 
-#region CONTRACT Content : 
 		protected string Content
 		{
 			get 
@@ -335,7 +302,6 @@ namespace GarriTor.RTSP
 			}
 
 		}
-#endregion CONTRACT Content 
 
 
 		public override string ToString()
@@ -345,11 +311,10 @@ namespace GarriTor.RTSP
 		}
 
 
-#region CONTRACT GetHeaderByType 
 		/// <summary>
 		/// Maps an upper-case header name to its class; null sends the header to the generic list.
 		/// </summary>
-		private Type GetHeaderByType(String name)
+		private Type GetHeaderClassByName(String name)
 		{
 			   Type type;
 				if (name == "CSEQ")
@@ -435,7 +400,6 @@ namespace GarriTor.RTSP
 
 				return type; 
 		}
-#endregion CONTRACT GetHeaderByType 
 
 	#region IDisposable Members
 		protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)

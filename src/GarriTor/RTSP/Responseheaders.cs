@@ -394,7 +394,6 @@ namespace GarriTor.RTSP
 			return retString;
 		}
 
-		#region CONTRACT Parse : ParserHelper NextStringByToken 
 		public override bool Parse(string line)
 		{		
 			bool retBool;
@@ -411,7 +410,6 @@ namespace GarriTor.RTSP
 			
 		}
 
-		#endregion CONTRACT Parse 
 
 		public string Content
 		{
@@ -473,7 +471,6 @@ namespace GarriTor.RTSP
 			retBool = true;
 			return retBool;
 		}
-		#region CONTRACT Length : 
 		public int Length
 		{
 			get
@@ -488,7 +485,6 @@ namespace GarriTor.RTSP
 				length_ = value;
 			}
 		}
-		#endregion CONTRACT Length 
 	}
 
 	/// <summary>
@@ -562,7 +558,6 @@ namespace GarriTor.RTSP
 			return retString;
 		}
 		
-		#region CONTRACT HttpTime : 
 		public System.DateTime HttpTime
 		{
 			get
@@ -576,7 +571,6 @@ namespace GarriTor.RTSP
 				httpTime_ = value;
 			}
 		}
-		#endregion CONTRACT HttpTime 
 	}
 
 	public class LastModified : BaseHeader
@@ -599,7 +593,6 @@ namespace GarriTor.RTSP
 			retString = string.Format("Last-Modified: {0}{1}",httpTime_.ToString("R"), ParserHelper.CarriageReturnLineFeed);			
 			return retString;
 		}
-		#region CONTRACT HttpTime : 
 		public System.DateTime HttpTime
 		{
 			get
@@ -613,7 +606,6 @@ namespace GarriTor.RTSP
 				httpTime_ = value;
 			}
 		}
-		#endregion CONTRACT HttpTime 
 
 	}
 
@@ -635,7 +627,6 @@ namespace GarriTor.RTSP
 			retString = string.Format("Cache-Control: {0}{1}",content, ParserHelper.CarriageReturnLineFeed);			
 			return retString;
 		}
-		#region CONTRACT Content : 
 		public string Content
 		{
 			get
@@ -649,7 +640,6 @@ namespace GarriTor.RTSP
 				content = value;
 			}
 		}
-		#endregion CONTRACT Content 
 		public override bool Parse(string line)
 		{
 			bool  retBool;
@@ -685,7 +675,6 @@ namespace GarriTor.RTSP
 			retString = string.Format("Speed: {0}{1}",factor_, ParserHelper.CarriageReturnLineFeed);			
 			return retString;
 		}
-		#region CONTRACT Factor : BaseHeader Parse 
 		public string Factor
 		{
 			get 
@@ -698,8 +687,6 @@ namespace GarriTor.RTSP
 				factor_ = value; 
 			}
 		}
-		#endregion CONTRACT Factor 
-		#region CONTRACT Parse : knows ParserHelper stripStringFromTerminationCharacters 
 		public override bool Parse(string line)
 		{
 			
@@ -718,7 +705,6 @@ namespace GarriTor.RTSP
 			return retBool;
 		}
 
-		#endregion CONTRACT Parse 
 
 
 	}
@@ -732,7 +718,6 @@ public class GenericHeader
 			string headerName_;
 			string headerValue_;
 
-		#region CONTRACT Parse :  stripStringFromTerminationCharacters NextStringByToken 
 		[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
 		public virtual bool Parse(string stringToParse)
 		{			
@@ -760,7 +745,6 @@ public class GenericHeader
 			return retBool;
 		}
 
-		#endregion CONTRACT Parse 
 		public override string ToString()
 		{
 			StringBuilder retString = null;			
@@ -770,7 +754,6 @@ public class GenericHeader
 
 			return retString.ToString();
 		}
-		#region CONTRACT HeaderName : BaseMessage ToString 
 		public string HeaderName
 		{
 			get 
@@ -783,8 +766,6 @@ public class GenericHeader
 				headerName_ = value; 
 			}
 		}
-		#endregion CONTRACT HeaderName 
-		#region CONTRACT HeaderValue : 
 		public string HeaderValue
 		{
 			get 
@@ -797,6 +778,5 @@ public class GenericHeader
 				headerValue_ = value; 
 			}
 		}
-		#endregion CONTRACT HeaderValue 
 	}
 }
