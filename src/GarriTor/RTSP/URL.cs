@@ -35,14 +35,12 @@ namespace GarriTor.RTSP
 			sb.AppendFormat("{0}://{1}",uriScheme_,address_);
 			// Port 0 or -1 means no port, so the ":port" part is left out.
 			if(port_ != 0 && port_ != -1) {
-				int nb = port_;
-				sb.AppendFormat(":{0}",nb);
+				sb.AppendFormat(":{0}",port_);
 			}
 
-			string path = path_;
 			// Path is appended as it is, so it needs its own leading '/' to sit apart from the
 			// address.
-			sb.AppendFormat("{0}",path);
+			sb.AppendFormat("{0}",path_);
 
 			string retval = sb.ToString();
 			return retval;

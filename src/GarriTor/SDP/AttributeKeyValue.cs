@@ -10,13 +10,13 @@ namespace GarriTor.SDP
 
         public string Key
         {
-            get { string keyTmp = this.key_; return keyTmp; }
+            get { return this.key_; }
             set { this.key_ = value; }
         }
 
         public string Value
         {
-            get { string valueTmp = this.value_; return valueTmp; }
+            get { return this.value_; }
             set { this.value_ = value; }
         }
     }

@@ -29,7 +29,6 @@ namespace GarriTor.SDP
             string tempValue;
             //init and clean string
             string strToParse = null;
-            string tempKeyOrValue = null;
             attrKeyValue = null;
 
             value = null;
@@ -40,8 +39,7 @@ namespace GarriTor.SDP
 
             int loc = 0;
 
-            tempKeyOrValue = ParserHelper.NextStringByToken(strToParse, ref loc, ":");
-            kv_.Key = tempKeyOrValue;
+            kv_.Key = ParserHelper.NextStringByToken(strToParse, ref loc, ":");
 
             // Go on only if the key ended exactly at the first ':'; otherwise, with no ':' at all,
             // the line is a property and parsing stops.
@@ -100,22 +98,18 @@ namespace GarriTor.SDP
         {
             //create stringbuilder to compile the contents of this structure to a single string 
             StringBuilder stringBuilder = null;
-            AttributeKeyValue attrKeyValue = null;
             stringBuilder = new StringBuilder("a=");
             //check if property and append fieldname
             if (this.isProperty)
             {
                 // A property writes only its name, the key; the value and parameters are dropped.
-                AttributeKeyValue kvTemp = kv_;
                 //is a property
-                stringBuilder.AppendFormat("{0}{1}", kvTemp.Key, ParserHelper.CarriageReturnLineFeed);
+                stringBuilder.AppendFormat("{0}{1}", kv_.Key, ParserHelper.CarriageReturnLineFeed);
                 return stringBuilder.ToString();
             }
 
-            AttributeKeyValue kvTemp2 = this.kv_;
-            AttributeKeyValue kvTemp3 = this.kv_;
             //is a key/value pair
-            stringBuilder.AppendFormat("{0}:{1}", kvTemp3.Key, kvTemp2.Value);
+            stringBuilder.AppendFormat("{0}:{1}", this.kv_.Key, this.kv_.Value);
             // Example: key "fmtp", value "96", parameters (a,"1") and (b,"") give "a=fmtp:96
             // a=1;b\r\n". An empty parameter value loses its '='.
             if (this.keyvalueList.Count > 0)
@@ -125,9 +119,8 @@ namespace GarriTor.SDP
 
             int i = 0;
 
-            foreach (AttributeKeyValue kvTemp6 in this.keyvalueList)
+            foreach (AttributeKeyValue attrKeyValue in this.keyvalueList)
             {
-                attrKeyValue = kvTemp6;
                 i++;
 
                 // append the keyvaluepairs
@@ -156,7 +149,6 @@ namespace GarriTor.SDP
         public AttributeKeyValue FindKeyValue(string key)
         {
             int i = 0;
-            AttributeKeyValue kvTemp;
             AttributeKeyValue val = null;
 
             //search in the List for the attribute
@@ -168,8 +160,7 @@ namespace GarriTor.SDP
 
                     if (val.Key == key)
                     {
-                        kvTemp = val;
-                        return kvTemp;
+                        return val;
                     }
                 }
             }
@@ -196,7 +187,7 @@ namespace GarriTor.SDP
         public AttributeKeyValue KeyValue
         {
             // Returns the stored instance, not a copy, so changes to it show up in ToString.
-            get { AttributeKeyValue kvTemp = this.kv_; return kvTemp; }
+            get { return this.kv_; }
             set { this.kv_ = value; }
         }
 
@@ -207,7 +198,7 @@ namespace GarriTor.SDP
 
         public bool IsProperty
         {
-            get { bool isPropertyTemp = this.isProperty; return isPropertyTemp; }
+            get { return this.isProperty; }
             set { this.isProperty = value; }
         }
 

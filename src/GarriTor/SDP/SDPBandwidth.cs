@@ -19,15 +19,13 @@ namespace GarriTor.SDP
 
             int loc = 0;
 
-            string modifierTmp = ParserHelper.NextStringByToken(strToParse,
+            this.modifier_ = ParserHelper.NextStringByToken(strToParse,
                 ref loc, ":");
-            this.modifier_ = modifierTmp;
 
             // The value ends at the first space and anything after it is dropped. Parse always
             // returns true.
-            string valueTmp = ParserHelper.NextStringByToken(strToParse,
+            this.value_ = ParserHelper.NextStringByToken(strToParse,
                 ref loc, " ");
-            this.value_ = valueTmp;
 
 
             return true;
@@ -38,12 +36,9 @@ namespace GarriTor.SDP
             StringBuilder stringBuilder = null;
             stringBuilder = new StringBuilder("");
 
-            string valueTmp = value_;
-            string modifierTmp = modifier_;
-
             // Example: Modifier "AS" and Value "128" give "b=AS:128\r\n". A null field prints as
             // empty.
-            stringBuilder.AppendFormat("b={0}:{1}{2}", modifierTmp, valueTmp,
+            stringBuilder.AppendFormat("b={0}:{1}{2}", modifier_, value_,
                 ParserHelper.CarriageReturnLineFeed);
             return stringBuilder.ToString();
         }
@@ -51,13 +46,13 @@ namespace GarriTor.SDP
 
         public string Modifier
         {
-            get { string modifierTmp = this.modifier_; return modifierTmp; }
+            get { return this.modifier_; }
             set { this.modifier_ = value; }
         }
 
         public string Value
         {
-            get { string valueTmp = this.value_; return valueTmp; }
+            get { return this.value_; }
             set { this.value_ = value; }
         }
 

@@ -20,17 +20,14 @@ namespace GarriTor.SDP
 
             int loc = 0;
 
-            string networkTypeTmp = ParserHelper.NextStringByToken(strToParse,
+            this.networkType_ = ParserHelper.NextStringByToken(strToParse,
                 ref loc, " ");
-            this.networkType_ = networkTypeTmp;
 
-            string addressTypeTmp = ParserHelper.NextStringByToken(strToParse,
+            this.addressType_ = ParserHelper.NextStringByToken(strToParse,
                 ref loc, " ");
-            this.addressType_ = addressTypeTmp;
 
-            string addressTmp = ParserHelper.NextStringByToken(strToParse,
+            this.address_ = ParserHelper.NextStringByToken(strToParse,
                 ref loc, " ");
-            this.address_ = addressTmp;
 
             return true;
         }
@@ -39,32 +36,29 @@ namespace GarriTor.SDP
         {
             StringBuilder stringBuilder = null;
             stringBuilder = new StringBuilder("");
-            string networkTypeTmp = networkType_;
-            string addressTypeTmp = addressType_;
-            string addressTmp = address_;
             // Fields are joined by single spaces. A null field prints as empty, which leaves two
             // spaces side by side in the output.
-            stringBuilder.AppendFormat("c={0} {1} {2}{3}", networkTypeTmp, addressTypeTmp,
-                addressTmp, ParserHelper.CarriageReturnLineFeed);
+            stringBuilder.AppendFormat("c={0} {1} {2}{3}", networkType_, addressType_,
+                address_, ParserHelper.CarriageReturnLineFeed);
             return stringBuilder.ToString();
         }
 
 
         public string NetworkType
         {
-            get { string networkTypeTmp = this.networkType_; return networkTypeTmp; }
+            get { return this.networkType_; }
             set { this.networkType_ = value; }
         }
 
         public string AddressType
         {
-            get { string addressTypeTmp = this.addressType_; return addressTypeTmp; }
+            get { return this.addressType_; }
             set { this.addressType_ = value; }
         }
 
         public string Address
         {
-            get { string addressTmp = this.address_; return addressTmp; }
+            get { return this.address_; }
             set { this.address_ = value; }
         }
 

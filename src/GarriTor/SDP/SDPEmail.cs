@@ -28,9 +28,7 @@ namespace GarriTor.SDP
             StringBuilder stringBuilder = null;
             stringBuilder = new StringBuilder("");
 
-            string emailAddressTmp = this.emailAddress_;
-
-            stringBuilder.AppendFormat("e={0}{1}", emailAddressTmp,
+            stringBuilder.AppendFormat("e={0}{1}", emailAddress_,
                 ParserHelper.CarriageReturnLineFeed);
             return stringBuilder.ToString();
         }
@@ -38,7 +36,7 @@ namespace GarriTor.SDP
 
         public string EmailAddress
         {
-            get { string emailAddressTmp = this.emailAddress_; return emailAddressTmp; }
+            get { return this.emailAddress_; }
             set { this.emailAddress_ = value; }
         }
 

@@ -27,16 +27,14 @@ namespace GarriTor.SDP
             StringBuilder stringBuilder = null;
             stringBuilder = new StringBuilder("");
 
-            string titleTmp = this.title_;
-
-            stringBuilder.AppendFormat("i={0}{1}", titleTmp, ParserHelper.CarriageReturnLineFeed);
+            stringBuilder.AppendFormat("i={0}{1}", title_, ParserHelper.CarriageReturnLineFeed);
             return stringBuilder.ToString();
         }
 
 
         public string Title
         {
-            get { string titleTmp = this.title_; return titleTmp; }
+            get { return this.title_; }
             set { this.title_ = value; }
         }
 
