@@ -90,7 +90,6 @@ namespace GarriTor.RTSP
 			RequestHeader reqLine=null;
 			string reqLineString=null;
 			BaseHeader header=null;
-            SDPMessage   sdpParser;
 
 			ParseHeaderStringList(stringToparse);
             count = base.StringHeaderCount;
@@ -129,8 +128,7 @@ namespace GarriTor.RTSP
 			// is enough.
 			if (hasContent)
 			{
-                sdpParser = new SDPMessage();
-				sdp_ = sdpParser;
+                sdp_ = new SDPMessage();
 				retValue = sdp_.Parse(Content);
 			}
 			return retValue;
@@ -146,7 +144,6 @@ namespace GarriTor.RTSP
             int paramIndex;
 			int i;
 			string retString;
-            SDPMessage sdpStr;
             int hdrCount;
             int cHeaderCount;
             RequestHeader reqLine = requestLine_;
@@ -166,8 +163,7 @@ namespace GarriTor.RTSP
 			// The body is written only when the message has content and an SDP is attached.
 			if (hasContent && sdp_ != null)
 			{
-                sdpStr = sdp_;
-				str.AppendFormat("{0}",sdpStr.ToString());
+				str.AppendFormat("{0}",sdp_.ToString());
 			}
             retString = str.ToString();
             return retString;
@@ -417,7 +413,6 @@ namespace GarriTor.RTSP
 			string retString;
 			BaseHeader hdr=null;
             System.Text.StringBuilder str=null;
-			SDPMessage sdpString;
 			ResponseHeader resLine = responseLine_;
 
 			str = new System.Text.StringBuilder("");
@@ -437,8 +432,7 @@ namespace GarriTor.RTSP
 			str.AppendFormat("{0}",ParserHelper.CarriageReturnLineFeed);
 			if(hasContent && sdp_ != null)
 			{
-                sdpString = sdp_;
-				str.AppendFormat("{0}",sdpString.ToString());
+				str.AppendFormat("{0}",sdp_.ToString());
 			}
             retString = str.ToString();
             return retString;
