@@ -171,7 +171,7 @@ namespace GarriTor.Reader
 
                 index += SizeLeft;
 
-                ObjectValues[val] = PUT_DT_DV(Buffer, ref index);
+                ObjectValues[val] = ReadScriptDataValue(Buffer, ref index);
 
                 if ((index + 4) == Buffer.Length) break;
 
@@ -181,7 +181,7 @@ namespace GarriTor.Reader
             Read32(Buffer, ref index);
         }
 
-        private ObjectDataReference PUT_DT_DV(byte[] Buffer, ref uint index)
+        private ObjectDataReference ReadScriptDataValue(byte[] Buffer, ref uint index)
         {
             ScriptDataValuesTypes valType = (ScriptDataValuesTypes)Buffer[index++];
 
@@ -210,11 +210,11 @@ namespace GarriTor.Reader
                         return new ObjectDataReference(res);
                     }
                 case ScriptDataValuesTypes.SDV_Object:
-                    return PUT_DT_DV_More(Buffer, ref index);
+                    return ReadScriptDataObject(Buffer, ref index);
                 case ScriptDataValuesTypes.SDV_ECMAArray:
                     index += 4;
 
-                    return PUT_DT_DV_More(Buffer, ref index);
+                    return ReadScriptDataObject(Buffer, ref index);
                 case ScriptDataValuesTypes.SDV_StrictArray:
                     {
                         uint size = Read32(Buffer, ref index);
@@ -223,7 +223,7 @@ namespace GarriTor.Reader
 
                         for (uint i = 0; i < size; i++)
                         {
-                            var res = PUT_DT_DV(Buffer, ref index);
+                            var res = ReadScriptDataValue(Buffer, ref index);
 
                             obList.Add(res);
                         }
@@ -248,7 +248,7 @@ namespace GarriTor.Reader
             }
         }
 
-        private ObjectDataReference PUT_DT_DV_More(byte[] Buffer, ref uint index)
+        private ObjectDataReference ReadScriptDataObject(byte[] Buffer, ref uint index)
         {
             Dictionary<string, ObjectDataReference> val = new Dictionary<string, ObjectDataReference>();
 
@@ -266,7 +266,7 @@ namespace GarriTor.Reader
                 string name = Encoding.ASCII.GetString(Buffer, (int)index, (int)nextSize);
                 index += nextSize;
 
-                var nextObj = PUT_DT_DV(Buffer, ref index);
+                var nextObj = ReadScriptDataValue(Buffer, ref index);
                 val[name] = nextObj;
 
                 if ((index + 4) == Buffer.Length)
