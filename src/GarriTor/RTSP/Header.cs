@@ -43,20 +43,16 @@ namespace GarriTor.RTSP
 
 		public override String ToString()
 		{
-			String tempToString="";
-			tempToString = String.Format("Accept: {0}{1}",this.content, ParserHelper.CarriageReturnLineFeed);
-			return tempToString;
+			return String.Format("Accept: {0}{1}",this.content, ParserHelper.CarriageReturnLineFeed);
 		}  
         
 		public override bool Parse(String line)
 		{
-			String tempToParse;
 			int offset=0;
 
             // Keeps everything before the first CR. The header name is not removed here, so the
             // caller passes only the value part.
-            tempToParse = ParserHelper.NextStringByToken(line, ref offset,ParserHelper.CarriageReturn);
-			this.Content = tempToParse;
+			this.Content = ParserHelper.NextStringByToken(line, ref offset,ParserHelper.CarriageReturn);
 			return true;
 		}
         
@@ -89,8 +85,7 @@ namespace GarriTor.RTSP
 
 		public override String ToString()
 		{
-			String tempToString = String.Format("Allow: {0}{1}",this.content, ParserHelper.CarriageReturnLineFeed);
-			return tempToString;
+			return String.Format("Allow: {0}{1}",this.content, ParserHelper.CarriageReturnLineFeed);
 		}
         
 		public override bool Parse(String line)

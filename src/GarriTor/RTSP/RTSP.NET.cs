@@ -23,7 +23,7 @@ namespace GarriTor.RTSP
 
         public override string ToString()
         {
-            return string.Format("{0} {1} {2}{3}", new object[] { this.methodType_, this.requestURL_, this.version_, ParserHelper.CarriageReturnLineFeed });
+            return string.Format("{0} {1} {2}{3}", this.methodType_, this.requestURL_, this.version_, ParserHelper.CarriageReturnLineFeed);
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
