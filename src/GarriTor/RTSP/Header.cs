@@ -125,19 +125,14 @@ namespace GarriTor.RTSP
 			System.Text.StringBuilder sb = null;
 			
 			sb = new System.Text.StringBuilder("WWW-Authenticate: ");
-			int authtype = (int) AuthType_;
 			// Any type other than BASIC, UNKNOWN included, is written in the Digest form.
-			if(authtype == (int) AuthenticationTypes.BASIC) {
-				String realm = realm_;
-				sb.AppendFormat("Basic realm={0}{1}", ParserHelper.Quote(realm),ParserHelper.CarriageReturnLineFeed);
+			if(AuthType_ == AuthenticationTypes.BASIC) {
+				sb.AppendFormat("Basic realm={0}{1}", ParserHelper.Quote(realm_),ParserHelper.CarriageReturnLineFeed);
 			}
 			else {
-				String nonce = nonce_;
-				String realm = realm_;
-				sb.AppendFormat("Digest realm={0}, nonce={1}{2}",ParserHelper.Quote(realm),ParserHelper.Quote(nonce),ParserHelper.CarriageReturnLineFeed);
+				sb.AppendFormat("Digest realm={0}, nonce={1}{2}",ParserHelper.Quote(realm_),ParserHelper.Quote(nonce_),ParserHelper.CarriageReturnLineFeed);
 			}
-			String retString = sb.ToString();
-			return retString;
+			return sb.ToString();
 		}
            
 		// WWW-Authenticate: Basic realm=""
