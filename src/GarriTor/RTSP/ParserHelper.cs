@@ -141,20 +141,15 @@ namespace GarriTor.RTSP
 		public static string EncodeTo64(string toEncode)
 		{
 			byte[] toEncodeAsBytes = null;
-			byte[] returnValue = null;
 			string returnString = null;
 
-			System.Text.ASCIIEncoding aenc = new System.Text.ASCIIEncoding();
 			toEncodeAsBytes = System.Text.Encoding.ASCII.GetBytes(toEncode);
-			returnValue = null;
 			returnString = System.Convert.ToBase64String(toEncodeAsBytes);
 			return returnString;
 		}
 		public static string DecodeFrom64(string encodedData)
 		{
-			System.Text.ASCIIEncoding aenc = new System.Text.ASCIIEncoding();
 			byte[] asciiEncoded = null;
-			byte[] returnValue = null;
 			string returnString = null;
 
 			asciiEncoded = System.Convert.FromBase64String(encodedData);

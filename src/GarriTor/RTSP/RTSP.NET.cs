@@ -150,7 +150,6 @@ namespace GarriTor.RTSP
         {
             string resp = null;
             string hash = null;
-            string ha1 = null;
             string ha2 = null;
 
             if (this.AuthType_ == AuthenticationTypes.BASIC)
